@@ -30,7 +30,7 @@ internal static class ModuleDiscovery
         {
             RecurseSubdirectories = recurse,
             IgnoreInaccessible = true,
-            AttributesToSkip = FileAttributes.None,
+            AttributesToSkip = 0,
         };
         return Directory.GetFiles(folder, "*.module", options).Select(Path.GetFullPath).ToArray();
     }

@@ -49,7 +49,7 @@ internal static class QuestCandidates
             npc.ObjectName,
             npc.PrefabKey,
             npc.Scene,
-            Position = new QuestPoint(npc.X, npc.Y, npc.Z),
+            Position = new Point(npc.X, npc.Y, npc.Z),
             DistanceFromPlayer = player == null ? (float?)null : Vector3.Distance(player.Value, new Vector3(npc.X, npc.Y, npc.Z)),
             Identity = npc.PersonGuid == null
                 ? new { Kind = "selector", PersonGuid = (string?)null, Prefab = npc.PrefabKey, npc.Scene }
@@ -72,7 +72,7 @@ internal static class QuestCandidates
             CapturedAt = DateTimeOffset.Now,
             ActiveScene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name,
             Scope = "Active Nivalis.Character objects in loaded scenes. InstanceId is session-local diagnostics only; persist Identity. Eligibility uses the Click-to-Hello crowd rule.",
-            PlayerPosition = player is null ? null : new QuestPoint(player.Value.x, player.Value.y, player.Value.z),
+            PlayerPosition = player is null ? null : new Point(player.Value.x, player.Value.y, player.Value.z),
             Skipped = skipped,
             Count = npcs.Length,
             EligibleCount = npcs.Count(row => row.Eligible),

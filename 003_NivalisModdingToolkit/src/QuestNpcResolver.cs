@@ -78,7 +78,7 @@ public sealed class QuestNpcResolver
     /// </summary>
     private static string Normalize(string guid) => guid.Replace("-", "").ToLowerInvariant();
 
-    private static float Distance(QuestPoint point, NpcFacts npc)
+    private static float Distance(Point point, NpcFacts npc)
     {
         var dx = point.X - npc.X;
         var dy = point.Y - npc.Y;

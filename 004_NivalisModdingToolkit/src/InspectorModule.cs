@@ -1,5 +1,8 @@
 using System.Text.Json;
 
+[assembly: NivalisModdingToolkit.ToolkitModule("inspector", "NPC Inspector",
+    NivalisModdingToolkit.ToolkitModuleSettings.DefaultContractVersion, EnabledByDefault = true)]
+
 namespace NivalisModdingToolkit;
 
 public sealed class InspectorModule : IFeatureModule, IReloadableModule, IModuleOverlay
