@@ -163,12 +163,12 @@ namespace Nivalis.UI
 
     // The game's own button and navigation behaviours (focus highlight, hover grow, sounds, pad navigation, layout).
     public class UI_ButtonFocus : MonoBehaviour { }
-    public class UI_ButtonHoverResize : MonoBehaviour { public float hoverScale = 1.05f; }
+    public class UI_ButtonHoverResize : MonoBehaviour { }
     public class ManualUINavigation : MonoBehaviour { }
     public class UIInteractionSounds : MonoBehaviour { }
     public class GamepadAutoScroll : MonoBehaviour { }
     public class BetterContentSizeFitter : MonoBehaviour { }
-    public class ToggleSettingUI : MonoBehaviour { public string setting; }
+    public class ToggleSettingUI : MonoBehaviour { }
 }
 
 namespace Nivalis.UI.Concrete
@@ -200,7 +200,7 @@ namespace Nivalis.UI.InGameMenu
     {
         static SettingsPanel _current;
         public WindowToggleController togglesGroup;
-        protected override void Awake() { if (gameObject.scene.IsValid()) _current = this; base.Awake(); }
+        protected override void Awake() { _current = this; base.Awake(); }
         public static SettingsPanel Current => _current != null ? _current : null;
         public static bool Open() => Use(true);
         public static bool Close() => Use(false);

@@ -228,8 +228,7 @@ namespace StandIn
             go.AddComponent<LayoutElement>().preferredHeight = 70;
             Img(go, new Color(1, 1, 1, .04f)); // the row's hit area
             var toggle = go.AddComponent<Toggle>();
-            go.AddComponent<ToggleSettingUI>().setting = name;
-            go.AddComponent<ManualUINavigation>(); go.AddComponent<GamepadAutoScroll>(); go.AddComponent<BetterContentSizeFitter>();
+            go.AddComponent<ToggleSettingUI>(); go.AddComponent<ManualUINavigation>(); go.AddComponent<GamepadAutoScroll>(); go.AddComponent<BetterContentSizeFitter>();
             var box = Ui("Background", go.transform);
             Put(box, new Vector2(1, .5f), new Vector2(1, .5f), new Vector2(-30, 0), new Vector2(44, 44));
             toggle.targetGraphic = Img(box, new Color(.25f, .23f, .2f, 1));
@@ -323,7 +322,6 @@ namespace StandIn
                 controller.events.Add(new UnityEvent());
                 toggles[i].onValueChanged.AddListener((UnityAction<bool>)(on => controller.ToggleValueChanged(on, index)));
             }
-            LayoutRebuilder.ForceRebuildLayoutImmediate(window.transform.Cast<RectTransform>());
             window.SetActive(true);
         }
     }
