@@ -223,7 +223,7 @@ namespace UnityEngine
         // A unit primitive in the active scene: mesh filter, renderer with the default material and a matching collider.
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
-            if (!primitiveMeshes.TryGetValue(type, out var mesh))
+            if (!primitiveMeshes.TryGetValue(type, out var mesh) || mesh == null)
             {
                 var size = type switch
                 {
@@ -239,7 +239,7 @@ namespace UnityEngine
             }
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterials = new[] { defaultMaterial ??= new Material { name = "Default-Material" } };
+            go.AddComponent<MeshRenderer>().sharedMaterials = new[] { defaultMaterial = defaultMaterial != null ? defaultMaterial : new Material { name = "Default-Material" } };
             switch (type)
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;

@@ -7,6 +7,7 @@ internal static class Build
 {
     public static readonly string Artifacts = typeof(Build).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "Artifacts").Value!;
+    public static readonly string ExampleWorld = Path.GetFullPath(Path.Combine(Artifacts, "..", "example", "world.json"));
     public static string Module(string id) => Path.Combine(Artifacts, "modules", id + ".module");
 
     public static string TempFolder()
