@@ -8,7 +8,10 @@ namespace NivalisModdingToolkit;
 /// <summary>Starts the API server when it initializes and stops it when disposed, so a reload or switching off frees the port.</summary>
 public sealed class LocalApiModule : IFeatureModule, IReloadableModule
 {
+    private readonly ModQuestCatalog modQuests = new();
     private ApiServer? server;
+    private readonly UiAutomation ui = new();
+    private readonly DebugAutomation debug = new();
 
     public void Configure(ModuleServices services) { }
 
@@ -22,7 +25,13 @@ public sealed class LocalApiModule : IFeatureModule, IReloadableModule
             .Map("GET", "/quests", _ => QuestSnapshot.Capture(log))
             .Map("GET", "/npcs", query => NpcReader.Capture(query["includeInactive"] == "true", log))
             .Map("GET", "/quest-candidates", _ => QuestCandidates.Capture(log))
-            .Map("GET", "/screenshot", _ => Screenshot());
+            .Map("GET", "/ui", _ => ui.Capture())
+            .Map("POST", "/ui", query => ui.Run(UiCommand.Parse(query)))
+            .Map("GET", "/debug", _ => debug.Capture())
+            .Map("POST", "/debug", query => debug.Run(DebugCommand.Parse(query)))
+            .Map("GET", "/screenshot", _ => Screenshot())
+            .Map("GET", "/mod-quests", _ => modQuests.Capture(log))
+            .Map("POST", "/quest-command", ModQuestCatalog.Send);
     }
 
     /// <summary>Captured on the main thread at the end of the frame, then read off it.</summary>

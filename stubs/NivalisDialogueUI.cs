@@ -76,8 +76,10 @@ namespace Nivalis.Dialogue
         }
 
         // Goes on to the next line of a line without replies (the end closes the window); false if there is none.
+        // On a mod's page without replies it tells the mod (onChoice(-1)).
         public bool Advance()
         {
+            if (_isOpen && _modChoice != null && _currentStepData.Choices.Count == 0) { _modChoice(-1); return true; }
             if (!_isOpen || _line == null || _currentStepData.Choices.Count > 0) return false;
             Go(_line.nextDialogue?.Get());
             return true;
@@ -141,7 +143,7 @@ namespace Nivalis.Dialogue
                 step.Choices.Add(new DialogueChoiceData { articyID = choice?.ArticyGUID, Text = choice?.choiceText?.Resolve(), Enabled = choice != null && choice.Enabled });
             }
             var speaker = line.speaker;
-            Present(speaker, speaker != null ? speaker.name : "", line.text?.Resolve() ?? line.dialogueText ?? "", step);
+            Present(speaker, StandIn.Dialogues.DisplayName(speaker), line.text?.Resolve() ?? line.dialogueText ?? "", step);
         }
 
         void Present(Person speaker, string name, string text, DialogueStepData step)

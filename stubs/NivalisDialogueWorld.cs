@@ -17,10 +17,11 @@ namespace StandIn
     {
         public static readonly Dictionary<string, bool> Variables = new(StringComparer.Ordinal);
         static readonly Dictionary<string, Conversation> conversations = new(StringComparer.Ordinal);
+        static readonly Dictionary<string, IDialogueTree> trees = new(StringComparer.Ordinal);
 
         public static void Load(JsonElement root)
         {
-            Variables.Clear(); conversations.Clear();
+            Variables.Clear(); conversations.Clear(); trees.Clear();
             var manager = new GameObject("DialogueTreeProgressManager").AddComponent<DialogueTreeProgressManager>();
             var nodes = new Dictionary<string, IDialogue>(StringComparer.Ordinal);
             var links = new List<Action>();
@@ -45,7 +46,10 @@ namespace StandIn
                     }
                     else ((LogicOnlyStoryTree)tree).logicObj = Node(Str(t, "logic"));
                 });
-                manager.AllDialogueTrees.Add(id, tree);
+                // The game indexes a tree by its name; the world file may name it by id or name.
+                trees.Add(id, tree);
+                if (Str(t, "name") is { } name) trees.TryAdd(name, tree);
+                manager.AllDialogueTrees.Add(Str(t, "name") ?? id, tree);
             }
             foreach (var link in links) link();
 
@@ -58,7 +62,7 @@ namespace StandIn
                 {
                     guid = id, convName = Str(c, "name"), _Description_k__BackingField = Str(c, "description"),
                     speakerName = Str(c, "speaker"), isConditionNode = Flag(c, "conditionNode"),
-                    dialogueTree = Str(c, "tree") is { } tree ? Wrapper<IDialogueTree>.Of(manager.AllDialogueTrees.TryGetValue(tree, out var found) ? found : throw Bad($"Unknown dialogue tree '{tree}'.")) : null
+                    dialogueTree = Str(c, "tree") is { } tree ? Wrapper<IDialogueTree>.Of(trees.TryGetValue(tree, out var found) ? found : throw Bad($"Unknown dialogue tree '{tree}'.")) : null
                 };
                 StoryArc arc = null;
                 if (c.TryGetProperty("arc", out var a) && Str(a, "id") is { } arcId && !arcs.TryGetValue(arcId, out arc))
@@ -97,8 +101,7 @@ namespace StandIn
         public static void Attach(GameObject character, JsonElement characterJson)
         {
             if (Str(characterJson, "dialogue") is not { } id) return;
-            var tree = DialogueTreeProgressManager.InstanceExist(out var m) && m.AllDialogueTrees.TryGetValue(id, out var t) ? t
-                : conversations.TryGetValue(id, out var c) ? c.dialogueTree?.Get() : null;
+            var tree = trees.TryGetValue(id, out var t) ? t : conversations.TryGetValue(id, out var c) ? c.dialogueTree?.Get() : null;
             character.AddComponent<StartDialogueInteraction>().currentDialogueTree.Value = tree ?? throw Bad($"Unknown dialogue '{id}' for {character.name}.");
         }
 
@@ -162,6 +165,15 @@ namespace StandIn
             var made = ScriptableObject.CreateInstance<Person>();
             made.name = made.articyTechnicalName = id;
             return made;
+        }
+
+        // The name the window shows for a speaker: the character that person is, else the person asset's name.
+        internal static string DisplayName(Person person)
+        {
+            if (person == null) return "";
+            foreach (var c in Character.instances)
+                if (c != null && c.NameDisplay is { } d && d != null && d.person == person) return c.name;
+            return person.name;
         }
 
         internal static Quest FindQuest(string id)

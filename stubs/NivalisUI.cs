@@ -122,7 +122,8 @@ namespace Nivalis
         public void Show()
         {
             IsVisible = true; Groups.Show(_canvasGroup, true);
-            if (firstSelected != null && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(firstSelected);
+            // A page shown while its window is hidden (at load) leaves the selection alone; opening the window selects.
+            if (firstSelected != null && EventSystem.current != null && (parentWindow == null || parentWindow.IsVisible)) EventSystem.current.SetSelectedGameObject(firstSelected);
         }
         public void Hide() { IsVisible = false; Groups.Show(_canvasGroup, false); }
         public void SetInvisibleImmediate() => Hide();
