@@ -110,7 +110,7 @@ internal sealed class DebugAutomation
         if (index >= step.Choices.Count || shown == null)
             throw new ApiFailure(404, $"Choice {index} is not one of the {step.Choices.Count} shown choices.");
         if (!step.Choices[index].Enabled || !dialogue.Choose(index)) throw new ApiFailure(409, $"Choice {index} cannot be taken.");
-        return Outcome($"Chose {index} \"{step.Choices[index].Text}\"");
+        return Outcome($"Chose {index} ({step.Choices[index].Text})");
     }
 
     private static PlayerManager.Player? Player() =>

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Web;
 using StandIn;
+using UnityEngine.InputSystem;
 
 namespace NivalisModdingToolkit.Tests;
 
@@ -10,7 +11,7 @@ public class LocalApiTests : IDisposable
 {
     private readonly ToolkitPlugin plugin;
     private readonly string port;
-    private static readonly HttpClient Http = new();
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     public LocalApiTests()
     {
@@ -26,16 +27,16 @@ public class LocalApiTests : IDisposable
 
     public void Dispose() => plugin.Unload();
 
-    private (int Status, byte[] Body) Send(string method, string path)
+    private (int Status, byte[] Body) Send(string method, string path, Action? pump = null)
     {
         var task = Http.SendAsync(new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{port}{path}"));
-        for (var i = 0; !task.IsCompleted && i < 1000; i++) { Game.Frame(); Thread.Sleep(5); }
+        for (var i = 0; !task.IsCompleted && i < 1000; i++) { (pump ?? Game.Frame)(); Thread.Sleep(5); }
         return ((int)task.Result.StatusCode, task.Result.Content.ReadAsByteArrayAsync().Result);
     }
 
-    private (int Status, JsonElement Json) Get(string path, string method = "GET")
+    private (int Status, JsonElement Json) Get(string path, string method = "GET", Action? pump = null)
     {
-        var (status, body) = Send(method, path);
+        var (status, body) = Send(method, path, pump);
         return (status, JsonDocument.Parse(body).RootElement);
     }
 
@@ -56,7 +57,7 @@ public class LocalApiTests : IDisposable
     public void Items_merge_stacks_per_item_type_and_recipes_list_their_inputs()
     {
         var items = Ok("/items");
-        Assert.Equal(["item_bench", "item_bread", "item_fish_pie", "item_flour", "item_trout"], Strings(items.GetProperty("Items"), "AssetName"));
+        Assert.Equal(["item_bench", "item_bread", "item_fillet", "item_fish_pie", "item_flour", "item_trout"], Strings(items.GetProperty("Items"), "AssetName"));
         Assert.Equal("Flour", Find(items.GetProperty("Items"), "AssetName", "item_flour").GetProperty("DisplayName").GetString());
         var inventory = Assert.Single(items.GetProperty("PlayerInventories").EnumerateArray());
         Assert.Equal(1250, inventory.GetProperty("MoneyRaw").GetInt32());
@@ -65,7 +66,7 @@ public class LocalApiTests : IDisposable
         Assert.Equal((3, 11), (inventory.GetProperty("DistinctItemCount").GetInt32(), inventory.GetProperty("TotalQuantity").GetInt32()));
 
         var recipes = Ok("/recipes").GetProperty("Recipes");
-        Assert.Equal(["ingredient_bread_dough", "meal_fish_pie", "meal_fresh_bread"], Strings(recipes, "AssetName"));
+        Assert.Equal(["ingredient_bread_dough", "ingredient_trout_fillet", "meal_fish_pie", "meal_fresh_bread"], Strings(recipes, "AssetName"));
         var pie = Find(recipes, "AssetName", "meal_fish_pie");
         Assert.False(pie.GetProperty("Known").GetBoolean());
         Assert.Equal("meal_fresh_bread", Assert.Single(pie.GetProperty("UnlockPrerequisites").EnumerateArray()).GetProperty("AssetName").GetString());
@@ -83,8 +84,8 @@ public class LocalApiTests : IDisposable
     public void Quests_show_objective_progress_and_npcs_and_candidates_list_the_characters()
     {
         var quests = Ok("/quests").GetProperty("Quests");
-        Assert.Equal(["q_welcome", "q_baker_errand", "q_catch_of_the_day"], Strings(quests, "ObjectName"));
-        Assert.Equal(["completed", "active", "active"], Strings(quests, "Collection"));
+        Assert.Equal(["q_welcome", "q_baker_errand", "q_catch_of_the_day", "q_meet_harbor_master"], Strings(quests, "ObjectName"));
+        Assert.Equal(["completed", "active", "active", "completed"], Strings(quests, "Collection"));
         string Progress(string quest, int objective) => string.Join(" ", Find(quests, "ObjectName", quest).GetProperty("Objectives")[objective]
             .GetProperty("Progress").EnumerateArray().Select(p => $"{p.GetProperty("Label")}={p.GetProperty("Value")}"));
         Assert.Equal("Flour=2/3 Eggs=1", Progress("q_baker_errand", 0));
@@ -104,6 +105,58 @@ public class LocalApiTests : IDisposable
     }
 
     [Fact]
+    public void Dialogue_shows_the_overhead_labels_and_the_open_line_with_its_choices()
+    {
+        var closed = Ok("/dialogue");
+        Assert.False(closed.GetProperty("PlayerDialogue").GetProperty("IsOpen").GetBoolean());
+        Assert.Equal(["Harbor Master", "Baker", "Fishmonger", "Dock Worker", "Villager"], Strings(closed.GetProperty("OverheadBubbles"), "Text"));
+
+        Assert.True(Nivalis.Character.instances.First(c => c.name == "Baker").DialogueInteraction.StartDialogue());
+        Game.Frames(30);
+        var open = Ok("/dialogue");
+        var current = open.GetProperty("PlayerDialogue").GetProperty("Current");
+        Assert.True(open.GetProperty("PlayerDialogue").GetProperty("IsVisible").GetBoolean());
+        Assert.Equal(("0x0100000000000102", "0x0100000000000101", "Chr_Baker"), (current.GetProperty("ArticyLineId").GetString(),
+            current.GetProperty("ArticyTreeId").GetString(), current.GetProperty("SpeakerTechnicalName").GetString()));
+        Assert.StartsWith("Morning!", current.GetProperty("Text").GetString());
+        Assert.Equal(["A loaf, please.", "How is the flour coming?", "Nothing today, thanks."], Strings(current.GetProperty("Choices"), "DisplayedText"));
+        Assert.All(current.GetProperty("Choices").EnumerateArray(), c => Assert.True(c.GetProperty("Interactable").GetBoolean()));
+        Assert.True(Find(open.GetProperty("OverheadBubbles"), "Text", "Baker").GetProperty("IsPlayerDialogue").GetBoolean());
+    }
+
+    [Fact]
+    public void Dialogue_catalog_lists_graphs_and_quest_references_filters_and_pages()
+    {
+        string[] Ids(string query) => Strings(Ok("/dialogues" + query).GetProperty("Conversations"), "Id");
+        var all = Ok("/dialogues").GetProperty("Conversations");
+        Assert.Equal(["0x0100000000000101", "0x0100000000000401", "0x0100000000000701", "0x0100000000000702",
+            "ambient:Amb_Bakery_Queue", "ambient:Amb_Harbor_Gossip"], Strings(all, "Id"));
+        var arrival = Find(all, "Id", "0x0100000000000701");
+        Assert.Equal(("story", "New in Town", "0x0100000000000702"), (arrival.GetProperty("Kind").GetString(),
+            arrival.GetProperty("StoryArcName").GetString(), arrival.GetProperty("NextConversations")[0].GetProperty("TargetId").GetString()));
+        Assert.Equal(["conversation"], Strings(arrival.GetProperty("QuestReferences"), "TargetKind"));
+
+        var graph = Ok("/dialogues?includeNodes=true&id=0x0100000000000101").GetProperty("Conversations")[0].GetProperty("Graph");
+        Assert.Equal(["0x0100000000000102", "0x0100000000000105"], graph.GetProperty("RootIds").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(["0x0100000000000102", "0x0100000000000105", "0x0100000000000103", "0x0100000000000104"], Strings(graph.GetProperty("Nodes"), "Id"));
+        Assert.Equal("quest:q_baker_errand", graph.GetProperty("Nodes")[0].GetProperty("Choices")[1].GetProperty("ConditionScript").GetString());
+        var ambient = Ok("/dialogues?includeNodes=true&kind=ambient&limit=1");
+        Assert.Equal((2, true), (ambient.GetProperty("Total").GetInt32(), ambient.GetProperty("HasMore").GetBoolean()));
+        Assert.Equal(["Chr_HarborMaster", "Chr_Baker"], Strings(ambient.GetProperty("Conversations")[0].GetProperty("Graph").GetProperty("Nodes"), "Speaker"));
+
+        var fish = Assert.Single(Ok("/dialogues?questId=c2b0a7f4-1e39-4d52-b6a8-5f70e3c9e002").GetProperty("Conversations").EnumerateArray());
+        Assert.Equal("0x0100000000000401", fish.GetProperty("Id").GetString());
+        Assert.Equal(["quest-end:0x0100000000000404", "quest-start:0x0100000000000408"], fish.GetProperty("QuestReferences").EnumerateArray()
+            .Select(r => $"{r.GetProperty("RelationKind")}:{r.GetProperty("TargetId")}"));
+        Assert.Equal(["0x0100000000000101"], Ids("?questId=0x0100000000000201"));
+        Assert.Equal(["0x0100000000000101", "0x0100000000000401"], Ids("?kind=standalone"));
+        Assert.Equal(["ambient:Amb_Harbor_Gossip"], Ids("?speaker=fishmonger"));
+        Assert.Equal(["0x0100000000000701", "0x0100000000000702"], Ids("?search=new%20in"));
+        Assert.Equal(["0x0100000000000701", "0x0100000000000702"], Ids("?offset=2&limit=2"));
+        Assert.Empty(Ids("?offset=6"));
+    }
+
+    [Fact]
     public void Screenshot_answers_a_complete_png_of_the_screen()
     {
         var (status, png) = Send("GET", "/screenshot");
@@ -113,7 +166,7 @@ public class LocalApiTests : IDisposable
     }
 
     [Fact]
-    public void Unknown_paths_wrong_methods_and_bad_filters_answer_errors_with_a_message()
+    public void Errors_answer_with_a_message_and_a_reload_or_unload_frees_the_port()
     {
         var (status, json) = Get("/nothing");
         Assert.Equal((404, "No endpoint /nothing."), (status, json.GetProperty("Error").GetString()));
@@ -123,6 +176,16 @@ public class LocalApiTests : IDisposable
         Assert.Equal((400, "limit must be between 1 and 100."), (status, json.GetProperty("Error").GetString()));
         (status, json) = Get("/dialogues?foo=1");
         Assert.Equal((400, "Unknown dialogue filter: foo"), (status, json.GetProperty("Error").GetString()));
+
+        Game.Press(Key.F5); // a reload disposes the module, so its successor can take the port again
+        Game.Frame();
+        Assert.Equal(200, Get("/npcs").Status);
+        plugin.Unload(); // the port is free again: a bare server takes it and answers a failing handler with 500
+        var logged = new List<string>();
+        using var server = new ApiServer(logged.Add).Map("GET", "/boom", _ => throw new InvalidOperationException("boom"));
+        (status, json) = Get("/boom", pump: server.Pump);
+        Assert.Equal((500, "boom"), (status, json.GetProperty("Error").GetString()));
+        Assert.Contains(logged, line => line.StartsWith("Local API GET /boom failed: System.InvalidOperationException: boom"));
     }
 
     [Fact]
