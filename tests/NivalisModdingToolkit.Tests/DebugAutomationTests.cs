@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using StandIn;
 using UnityEngine.SceneManagement;
@@ -8,32 +6,11 @@ namespace NivalisModdingToolkit.Tests;
 
 public class DebugAutomationTests : IDisposable
 {
-    private readonly ToolkitPlugin plugin;
-    private readonly string port;
-    private static readonly HttpClient Http = new();
+    private readonly ApiGame api = new();
 
-    public DebugAutomationTests()
-    {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        port = ((IPEndPoint)free.LocalEndpoint).Port.ToString();
-        free.Stop();
-        Environment.SetEnvironmentVariable("NIVALIS_API_PORT", port);
-        plugin = HostTests.Start(Build.TempFolder(), ("local-api.module", File.ReadAllBytes(Build.Module("local-api"))));
-        World.Load(Build.ExampleWorld);
-        Game.Frame();
-    }
+    public void Dispose() => api.Dispose();
 
-    public void Dispose() => plugin.Unload();
-
-    private (int Status, JsonElement Json) Send(string method, string path)
-    {
-        var request = new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{port}{path}");
-        if (method == "POST") request.Content = new StringContent("");
-        var task = Http.SendAsync(request);
-        for (var i = 0; !task.IsCompleted && i < 1000; i++) { Game.Frame(); Thread.Sleep(5); }
-        return ((int)task.Result.StatusCode, JsonDocument.Parse(task.Result.Content.ReadAsStringAsync().Result).RootElement);
-    }
+    private (int Status, JsonElement Json) Send(string method, string path) => api.Json(method, path);
 
     private JsonElement Capture() => Send("GET", "/debug").Json;
 

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Web;
 using StandIn;
@@ -9,36 +7,13 @@ namespace NivalisModdingToolkit.Tests;
 
 public class LocalApiTests : IDisposable
 {
-    private readonly ToolkitPlugin plugin;
-    private readonly string port;
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
+    private readonly ApiGame api = new();
 
-    public LocalApiTests()
-    {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        port = ((IPEndPoint)free.LocalEndpoint).Port.ToString();
-        free.Stop();
-        Environment.SetEnvironmentVariable("NIVALIS_API_PORT", port);
-        plugin = HostTests.Start(Build.TempFolder(), ("local-api.module", File.ReadAllBytes(Build.Module("local-api"))));
-        World.Load(Build.ExampleWorld);
-        Game.Frame();
-    }
+    public void Dispose() => api.Dispose();
 
-    public void Dispose() => plugin.Unload();
+    private (int Status, byte[] Body) Send(string method, string path) => api.Send(method, path);
 
-    private (int Status, byte[] Body) Send(string method, string path, Action? pump = null)
-    {
-        var task = Http.SendAsync(new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{port}{path}"));
-        for (var i = 0; !task.IsCompleted && i < 1000; i++) { (pump ?? Game.Frame)(); Thread.Sleep(5); }
-        return ((int)task.Result.StatusCode, task.Result.Content.ReadAsByteArrayAsync().Result);
-    }
-
-    private (int Status, JsonElement Json) Get(string path, string method = "GET", Action? pump = null)
-    {
-        var (status, body) = Send(method, path, pump);
-        return (status, JsonDocument.Parse(body).RootElement);
-    }
+    private (int Status, JsonElement Json) Get(string path, string method = "GET", Action? pump = null) => api.Json(method, path, pump);
 
     private JsonElement Ok(string path)
     {
@@ -180,7 +155,7 @@ public class LocalApiTests : IDisposable
         Game.Press(Key.F5); // a reload disposes the module, so its successor can take the port again
         Game.Frame();
         Assert.Equal(200, Get("/npcs").Status);
-        plugin.Unload(); // the port is free again: a bare server takes it and answers a failing handler with 500
+        api.Plugin.Unload(); // the port is free again: a bare server takes it and answers a failing handler with 500
         var logged = new List<string>();
         using var server = new ApiServer(logged.Add).Map("GET", "/boom", _ => throw new InvalidOperationException("boom"));
         (status, json) = Get("/boom", pump: server.Pump);

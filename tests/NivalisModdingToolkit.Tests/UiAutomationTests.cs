@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Web;
 using StandIn;
@@ -29,21 +27,12 @@ public class UiAutomationTests
     [Fact]
     public void The_ui_route_opens_settings_and_clicks_the_invert_toggle_and_a_button()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        Environment.SetEnvironmentVariable("NIVALIS_API_PORT", port.ToString());
-        var plugin = HostTests.Start(Build.TempFolder(), ("local-api.module", File.ReadAllBytes(Build.Module("local-api"))));
-        World.Load(Build.ExampleWorld);
-        Game.Frame();
-        using var http = new HttpClient();
+        using var api = new ApiGame();
         JsonElement Send(string method, string query = "", int status = 200)
         {
-            var task = http.SendAsync(new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{port}/ui{query}"));
-            for (var i = 0; !task.IsCompleted && i < 1000; i++) { Game.Frame(); Thread.Sleep(5); }
-            Assert.Equal(status, (int)task.Result.StatusCode);
-            return JsonDocument.Parse(task.Result.Content.ReadAsStringAsync().Result).RootElement;
+            var (answered, json) = api.Json(method, "/ui" + query);
+            Assert.Equal(status, answered);
+            return json;
         }
         string Snapshot(JsonElement capture) => capture.GetProperty("SnapshotId").GetString()!;
 
@@ -66,7 +55,6 @@ public class UiAutomationTests
         Assert.False(Send("GET").GetProperty("Controls").EnumerateArray().Single(c => c.GetProperty("Name").GetString() == "InvertYAxis").GetProperty("IsOn").GetBoolean());
         Assert.Equal("SnapshotId is not the latest capture; call GET /ui again.",
             Send("POST", $"?action=cancel&snapshot={Snapshot(edited)}", 409).GetProperty("Error").GetString());
-        plugin.Unload();
     }
 
     [Fact]
