@@ -1,3 +1,4 @@
+extern alias ClickToHello;
 using System.Collections.Specialized;
 using System.Text.Json;
 using BepInEx;
@@ -5,6 +6,7 @@ using Nivalis;
 using Nivalis.Dialogue;
 using StandIn;
 using UnityEngine;
+using C = ClickToHello::NivalisModdingToolkit;
 
 namespace NivalisModdingToolkit.Tests;
 
@@ -73,15 +75,15 @@ public class ClickToHelloTests
         plugin.Unload();
     }
 
-    private static QuestSpec Parsed(string json) => QuestSpec.Parse(json, out _, out var document)!.Also(document);
+    private static C.QuestSpec Parsed(string json) => C.QuestSpec.Parse(json, out _, out var document)!.Also(document);
 
     [Fact]
     public void The_session_speaks_the_current_step_reminds_the_previous_npc_and_refuses_stale_conversations()
     {
-        var session = new QuestSession();
+        var session = new C.QuestSession();
         var spec = Parsed(Spec);
         session.SetSpecs([spec]);
-        QuestRoleMatch baker = new("harbor-hello", "baker"), villager = new("harbor-hello", "villager");
+        C.QuestRoleMatch baker = new("harbor-hello", "baker"), villager = new("harbor-hello", "villager");
 
         Assert.Equal("no-gameplay", session.Begin([baker]).Kind);
         Assert.False(session.SetEpoch("player-1"));
@@ -99,7 +101,7 @@ public class ClickToHelloTests
         Assert.Equal("stale", session.Finish(hello));
 
         session.Finish(session.Begin([baker]));
-        var saved = QuestSession.Restore(session.Serialize());
+        var saved = C.QuestSession.Restore(session.Serialize());
         saved.SetSpecs([spec]);
         Assert.Equal("hello", saved.CurrentStep("harbor-hello")!.Id);
         saved.SetSpecs([]);
@@ -109,15 +111,15 @@ public class ClickToHelloTests
         Assert.Equal("greet", session.CurrentStep("harbor-hello")!.Id);
     }
 
-    private sealed class Menu : IDialoguePresenter
+    private sealed class Menu : C.IDialoguePresenter
     {
-        public DialogueInput Next;
+        public C.DialogueInput Next;
         public bool Rendered { get; set; }
         public List<string> Shown = [];
         public int Closed;
         public string? Unavailable() => null;
-        public bool Show(object speaker, DialoguePage page) { Shown.Add(page.Text + "|" + string.Join(",", page.Choices)); return true; }
-        public DialogueInput Poll() { var input = Next; Next = default; return input; }
+        public bool Show(object speaker, C.DialoguePage page) { Shown.Add(page.Text + "|" + string.Join(",", page.Choices)); return true; }
+        public C.DialogueInput Poll() { var input = Next; Next = default; return input; }
         public void Close() => Closed++;
     }
 
@@ -125,28 +127,28 @@ public class ClickToHelloTests
     public void The_runner_pages_through_the_lines_and_stops_on_a_closed_or_unrendered_menu()
     {
         var menu = new Menu();
-        var runner = new QuestConversationRunner(menu, conversation => "finished " + conversation.StepId);
-        var talk = new QuestConversation("step", "q", "s", "r", ["One", "Two"], ["Yes"], true, 0);
+        var runner = new C.QuestConversationRunner(menu, conversation => "finished " + conversation.StepId);
+        var talk = new C.QuestConversation("step", "q", "s", "r", ["One", "Two"], ["Yes"], true, 0);
 
         Assert.Null(runner.Start(talk, "npc"));
         Assert.Equal("conversation-open", runner.Start(talk, "npc"));
         menu.Rendered = true;
-        menu.Next = new(DialogueSignal.Reply);
+        menu.Next = new(C.DialogueSignal.Reply);
         Assert.Equal("line", runner.Update());
-        menu.Next = new(DialogueSignal.Reply, 0);
+        menu.Next = new(C.DialogueSignal.Reply, 0);
         Assert.Equal("finished s", runner.Update());
         Assert.Equal(["One|", "Two|Yes"], menu.Shown);
         Assert.False(runner.Open);
 
         runner.Start(talk, "npc");
-        menu.Next = new(DialogueSignal.Closed);
+        menu.Next = new(C.DialogueSignal.Closed);
         Assert.Equal("interrupted", runner.Update());
         runner.Start(talk, "npc");
         menu.Rendered = false;
-        menu.Next = new(DialogueSignal.Reply);
+        menu.Next = new(C.DialogueSignal.Reply);
         Assert.Equal("unrendered", runner.Update());
         Assert.Equal(2, menu.Closed);
-        Assert.Equal("empty", runner.Start(QuestConversation.None("empty"), "npc"));
+        Assert.Equal("empty", runner.Start(C.QuestConversation.None("empty"), "npc"));
     }
 
     private static NpcFacts Npc(int id, string? person, float x = 0, string name = "Villager (Clone)", bool vendor = false) =>
@@ -173,15 +175,15 @@ public class ClickToHelloTests
     [Fact]
     public void Guide_deployment_and_channel_rules()
     {
-        var session = new QuestSession();
+        var session = new C.QuestSession();
         session.SetSpecs([Parsed(Spec)]);
-        (QuestRoleMatch, NpcResolution)[] bindings = [
+        (C.QuestRoleMatch, C.NpcResolution)[] bindings = [
             (new("harbor-hello", "baker"), new("resolved", 7, 1, 0, false, "")),
             (new("harbor-hello", "villager"), new("resolved", 8, 1, 0, false, ""))];
-        Assert.Empty(QuestGuide.Select(true, session, bindings));
+        Assert.Empty(C.QuestGuide.Select(true, session, bindings));
         session.SetEpoch("player");
-        Assert.Equal(7, QuestGuide.Select(true, session, bindings).Single().InstanceId);
-        Assert.Empty(QuestGuide.Select(false, session, bindings));
+        Assert.Equal(7, C.QuestGuide.Select(true, session, bindings).Single().InstanceId);
+        Assert.Empty(C.QuestGuide.Select(false, session, bindings));
 
         var folder = Build.TempFolder();
         File.WriteAllText(Path.Combine(folder, "harbor-hello.json"), Spec);
@@ -204,5 +206,5 @@ public class ClickToHelloTests
 
 internal static class SpecExtensions
 {
-    public static QuestSpec Also(this QuestSpec spec, IDisposable? document) { document?.Dispose(); return spec; }
+    public static C.QuestSpec Also(this C.QuestSpec spec, IDisposable? document) { document?.Dispose(); return spec; }
 }
