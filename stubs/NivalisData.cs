@@ -2,6 +2,7 @@
 using System.Text.Json;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
+using static StandIn.WorldJson;
 using IL = Il2CppSystem.Collections.Generic;
 
 namespace Nivalis
@@ -196,7 +197,7 @@ namespace StandIn
         public static void Load(JsonElement root)
         {
             items.Clear(); tags.Clear();
-            foreach (var e in Arr(root, "items")) LoadItem(e);
+            foreach (var e in Items(root, "items")) LoadItem(e);
             LoadRecipes(Get(root, "recipes"));
             LoadQuests(Get(root, "quests"));
         }
@@ -208,12 +209,12 @@ namespace StandIn
             var inventory = player.AddComponent<PlayerInventory>();
             inventory._money = Int(json, "money");
             inventory._items = new() { _items = new() };
-            foreach (var s in Arr(json, "stacks")) inventory.AddStack(Item(Str(s, "item")), Int(s, "count", 1));
+            foreach (var s in Items(json, "stacks")) inventory.AddStack(Item(Str(s, "item")), Int(s, "count", 1));
         }
 
         static void LoadItem(JsonElement e)
         {
-            var flags = Arr(e, "flags").Select(f => f.GetString()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var flags = Items(e, "flags").Select(f => f.GetString()).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var item = Asset<ItemType>(Str(e, "id"));
             item.guid = Guid(e);
             item.ArticyGuid = Str(e, "articyGuid");
@@ -232,41 +233,41 @@ namespace StandIn
                 foreach (var t in tagTexts.EnumerateObject()) Tag(t.Name).name = t.Value.ValueKind == JsonValueKind.String ? new() { Obj = new() { text = t.Value.GetString() } } : null;
             var meals = new Dictionary<string, MealRecipeDefinition>(StringComparer.Ordinal);
             var db = MealDatabase._Instance_k__BackingField = Asset<MealDatabase>("MealDatabase");
-            var mealJson = Arr(json, "meals").ToList();
+            var mealJson = Items(json, "meals").ToList();
             foreach (var e in mealJson)
             {
                 var meal = Asset<MealRecipeDefinition>(Str(e, "id"));
                 meals[meal.name] = meal;
                 meal.guid = Guid(e);
                 meal.recipeType = Enum<RecipeType>(e, "type");
-                meal.disabled = Bool(e, "disabled"); meal.playerOnly = Bool(e, "playerOnly");
+                meal.disabled = Flag(e, "disabled"); meal.playerOnly = Flag(e, "playerOnly");
                 meal.unlockCost = Int(e, "unlockCost");
                 meal.output = Amount(Get(e, "output"));
                 meal.inputsNew = new();
-                foreach (var i in Arr(e, "inputs"))
+                foreach (var i in Items(e, "inputs"))
                     meal.inputsNew.Add(new MealInput
                     {
                         DefaultItem = Item(Str(i, "item")), Amount = Int(i, "amount", 1),
                         Slot = Enum<IngredientSlot>(i, "slot"), ProcessingType = Enum<ProcessingType>(i, "processing"),
-                        AllowedTags = new(Arr(i, "tags").Select(t => Tag(t.GetString()!)).ToArray())
+                        AllowedTags = new(Items(i, "tags").Select(t => Tag(t.GetString()!)).ToArray())
                     });
-                if (Bool(e, "known")) db.knownRecipes.Add(meal);
+                if (Flag(e, "known")) db.knownRecipes.Add(meal);
             }
             // Prerequisites may name meals defined later in the list.
             foreach (var e in mealJson)
             {
                 var meal = meals[Str(e, "id")!];
                 meal.unlockPrerequisites = new();
-                foreach (var p in Arr(e, "prerequisites"))
+                foreach (var p in Items(e, "prerequisites"))
                     meal.unlockPrerequisites.Add(meals.TryGetValue(p.GetString()!, out var pre) ? pre : throw new InvalidDataException($"Unknown prerequisite recipe '{p}'."));
             }
-            foreach (var e in Arr(json, "ingredients"))
+            foreach (var e in Items(json, "ingredients"))
             {
                 var recipe = Asset<IngredientRecipeDefinition>(Str(e, "id"));
                 recipe.cookingTime = (float)Num(e, "cookingTime");
                 recipe.output = Amount(Get(e, "output"));
                 recipe.inputs = new();
-                foreach (var i in Arr(e, "inputs")) recipe.inputs.Add(Amount(i)!);
+                foreach (var i in Items(e, "inputs")) recipe.inputs.Add(Amount(i)!);
             }
         }
 
@@ -274,10 +275,10 @@ namespace StandIn
         {
             var quests = new Dictionary<string, Quest>(StringComparer.Ordinal);
             QuestDatabase._allItems = new();
-            foreach (var e in Arr(json, "definitions"))
+            foreach (var e in Items(json, "definitions"))
             {
-                var objectives = Arr(e, "objectives").ToList();
-                Quest quest = objectives.Count > 0 || Bool(e, "custom") ? Asset<CustomQuest>(Str(e, "id")) : Asset<Quest>(Str(e, "id"));
+                var objectives = Items(e, "objectives").ToList();
+                Quest quest = objectives.Count > 0 || Flag(e, "custom") ? Asset<CustomQuest>(Str(e, "id")) : Asset<Quest>(Str(e, "id"));
                 quest.guid = Guid(e);
                 quest.ArticyQuestGuid = Str(e, "articyGuid");
                 quest.Title = Str(e, "title"); quest.Description = Str(e, "description");
@@ -287,28 +288,28 @@ namespace StandIn
                     foreach (var o in objectives)
                     {
                         SubQuest sub = Str(o, "dialogue") is { } target
-                            ? new DialogueQuest { dialogueArticyGuid = target, completeOnDialogueEnd = Bool(o, "completeOnDialogueEnd") }
+                            ? new DialogueQuest { dialogueArticyGuid = target, completeOnDialogueEnd = Flag(o, "completeOnDialogueEnd") }
                             : new SubQuest();
                         sub.articyId = Str(o, "id"); sub.ProgressText = Str(o, "text");
                         sub.ProgressDescription = Str(o, "description"); sub.TargetCount = Int(o, "target", 1);
                         custom.subQuests.Add(sub);
                     }
                 }
-                if (!Bool(e, "unregistered")) QuestDatabase._allItems.Add(quest);
+                if (!Flag(e, "unregistered")) QuestDatabase._allItems.Add(quest);
                 quests[quest.name] = quest;
             }
             if (json.ValueKind != JsonValueKind.Object) return;
             var manager = new GameObject("QuestManager").AddComponent<QuestManager>();
             foreach (var (key, list) in new[] { ("active", manager._activeQuests), ("completed", manager._completedQuests) })
-                foreach (var e in Arr(json, key))
+                foreach (var e in Items(json, key))
                 {
                     var quest = Str(e, "quest") is { } id ? quests.GetValueOrDefault(id) : null;
                     var runtime = new RuntimeQuest
                     {
-                        Quest = quest, QuestNumber = Int(e, "number"), pinned = Bool(e, "pinned"),
+                        Quest = quest, QuestNumber = Int(e, "number"), pinned = Flag(e, "pinned"),
                         currentState = e.TryGetProperty("state", out _) ? Enum<QuestState>(e, "state") : key == "active" ? QuestState.Active : QuestState.Completed
                     };
-                    foreach (var o in Arr(e, "objectives")) AddObjective(runtime, quest as CustomQuest, o);
+                    foreach (var o in Items(e, "objectives")) AddObjective(runtime, quest as CustomQuest, o);
                     list.Add(Str(e, "key") ?? (quest != null ? QuestManager.KeyOf(quest) : null) ?? throw new InvalidDataException("Runtime quest needs a key or a known quest."), runtime);
                 }
         }
@@ -319,12 +320,12 @@ namespace StandIn
             SubQuest? definition = null;
             if (quest?.subQuests != null) foreach (var s in quest.subQuests) if (s.articyId == id) definition = s;
             if (definition == null) throw new InvalidDataException($"Runtime objective '{id}' is not an objective of its quest.");
-            var tracker = new SubQuestTracker { _WasSkipped_k__BackingField = Bool(o, "skipped") };
+            var tracker = new SubQuestTracker { _WasSkipped_k__BackingField = Flag(o, "skipped") };
             var state = Str(o, "list") ?? "active";
             tracker._State_k__BackingField = o.TryGetProperty("state", out _) ? Enum<SubQuestState>(o, "state")
                 : state == "completed" ? SubQuestState.Completed : state == "paused" ? SubQuestState.Paused : SubQuestState.Active;
             if (!o.TryGetProperty("initialized", out var init) || init.ValueKind == JsonValueKind.True)
-                tracker.Initialize(definition, Int(o, "count"), Arr(o, "progress").Select(p => new SubQuest.ProgressDisplayInfo
+                tracker.Initialize(definition, Int(o, "count"), Items(o, "progress").Select(p => new SubQuest.ProgressDisplayInfo
                 {
                     Label = Str(p, "label"),
                     Value = Get(p, "value") is { ValueKind: JsonValueKind.Number } n ? n.GetDouble() : Str(p, "value")
@@ -346,12 +347,6 @@ namespace StandIn
         static ItemTypeAmount? Amount(JsonElement e) => e.ValueKind == JsonValueKind.Object ? new() { type = Item(Str(e, "item")), amount = Int(e, "amount", 1) } : null;
         static AssetGuid? Guid(JsonElement e) => Str(e, "guid") is { } g ? new() { guid = g } : null;
 
-        static JsonElement Get(JsonElement e, string key) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) ? v : default;
-        static IEnumerable<JsonElement> Arr(JsonElement e, string key) => Get(e, key) is { ValueKind: JsonValueKind.Array } a ? a.EnumerateArray() : Enumerable.Empty<JsonElement>();
-        static string? Str(JsonElement e, string key) => Get(e, key) is { ValueKind: JsonValueKind.String } s ? s.GetString() : null;
-        static double Num(JsonElement e, string key, double fallback = 0) => Get(e, key) is { ValueKind: JsonValueKind.Number } n ? n.GetDouble() : fallback;
-        static int Int(JsonElement e, string key, int fallback = 0) => (int)Num(e, key, fallback);
-        static bool Bool(JsonElement e, string key) => Get(e, key).ValueKind == JsonValueKind.True;
         static T Enum<T>(JsonElement e, string key) where T : struct, System.Enum =>
             Str(e, key) is not { } text ? default : System.Enum.TryParse<T>(text, true, out var value) ? value : throw new InvalidDataException($"'{Str(e, key)}' is no {typeof(T).Name}.");
     }

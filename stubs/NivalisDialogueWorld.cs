@@ -8,6 +8,7 @@ using Nivalis.Localization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static StandIn.WorldJson;
 
 namespace StandIn
 {
@@ -265,9 +266,5 @@ namespace StandIn
 
         // ---- JSON helpers
         static InvalidDataException Bad(string message) => new(message);
-        static IEnumerable<JsonElement> Items(JsonElement e, string key) =>
-            e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var a) && a.ValueKind == JsonValueKind.Array ? a.EnumerateArray() : Enumerable.Empty<JsonElement>();
-        static string Str(JsonElement e, string key) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-        static bool Flag(JsonElement e, string key) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.True;
     }
 }

@@ -13,9 +13,21 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
+using static StandIn.WorldJson;
 
 namespace StandIn
 {
+    // Readers of the world file's JSON shared by the loaders; a missing or mistyped key gives the fallback.
+    internal static class WorldJson
+    {
+        internal static JsonElement Get(JsonElement e, string key) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) ? v : default;
+        internal static IEnumerable<JsonElement> Items(JsonElement e, string key) => Get(e, key) is { ValueKind: JsonValueKind.Array } a ? a.EnumerateArray() : Enumerable.Empty<JsonElement>();
+        internal static string? Str(JsonElement e, string key) => Get(e, key) is { ValueKind: JsonValueKind.String } s ? s.GetString() : null;
+        internal static bool Flag(JsonElement e, string key, bool fallback = false) => Get(e, key) is { ValueKind: JsonValueKind.True or JsonValueKind.False } b ? b.GetBoolean() : fallback;
+        internal static double Num(JsonElement e, string key, double fallback = 0) => Get(e, key) is { ValueKind: JsonValueKind.Number } n ? n.GetDouble() : fallback;
+        internal static int Int(JsonElement e, string key, int fallback = 0) => (int)Num(e, key, fallback);
+    }
+
     // A plain scripted prop behaviour (the world file's "script" flag).
     public class PropScript : MonoBehaviour { }
 
@@ -30,7 +42,7 @@ namespace StandIn
                 new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }).RootElement;
             Scenes.Create(Str(root, "scene") ?? "World");
             if (root.TryGetProperty("screen", out var screen))
-                Game.SetScreen((int)Num(screen, "width", 1920), (int)Num(screen, "height", 1080));
+                Game.SetScreen(Int(screen, "width", 1920), Int(screen, "height", 1080));
             BuildUi();
             GameData.Load(root);
             Dialogues.Load(root);
@@ -44,12 +56,6 @@ namespace StandIn
         }
 
         // ---- JSON helpers
-        static IEnumerable<JsonElement> Items(JsonElement e, string key) =>
-            e.TryGetProperty(key, out var a) && a.ValueKind == JsonValueKind.Array ? a.EnumerateArray() : Enumerable.Empty<JsonElement>();
-        static string Str(JsonElement e, string key) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-        static bool Flag(JsonElement e, string key, bool fallback = false) =>
-            e.TryGetProperty(key, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : fallback;
-        static float Num(JsonElement e, string key, float fallback) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetSingle() : fallback;
         static Vector3 Vec(JsonElement e, string key, Vector3 fallback)
         {
             if (!e.TryGetProperty(key, out var v)) return fallback;
