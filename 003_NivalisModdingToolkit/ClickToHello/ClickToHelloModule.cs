@@ -93,8 +93,7 @@ public sealed class ClickToHelloModule : IFeatureModule, IReloadableModule
         var roles = bindings.Where(b => b.Resolution.Status == "resolved" && b.Resolution.InstanceId == instanceId)
             .Select(b => b.Binding).ToArray();
         if (roles.Length == 0) return null;
-        var speaker = Character.instances.ToArray().FirstOrDefault(c => c != null && c.GetInstanceID() == instanceId);
-        return runner.Start(session.Begin(roles), speaker!) ?? "started";
+        return runner.Start(session.Begin(roles), QuestMarker.Npc(instanceId)!) ?? "started";
     }
 
     private void Publish(bool inGameplay) => QuestRuntimeChannel.Publish(JsonSerializer.Serialize(new

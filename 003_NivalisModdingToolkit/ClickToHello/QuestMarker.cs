@@ -15,16 +15,18 @@ public sealed class QuestMarker : IQuestMarker
     private IEnumerable<(QuestTarget Target, Vector3 Point)> Placed()
     {
         var camera = Camera.main;
-        if (camera == null || Character.instances == null) yield break;
+        if (camera == null) yield break;
         foreach (var target in targets)
         {
-            var npc = Character.instances.ToArray().FirstOrDefault(c => c != null && c.GetInstanceID() == target.InstanceId);
-            if (npc == null) continue;
+            if (Npc(target.InstanceId) is not { } npc) continue;
             var head = npc.Communication?.Head;
             var point = camera.WorldToScreenPoint((head != null ? head.position : npc.transform.position) + Vector3.up * 0.5f);
             if (point.z > 0) yield return (target, point);
         }
     }
+
+    internal static Character? Npc(int instanceId) =>
+        Character.instances?.ToArray().FirstOrDefault(c => c != null && c.GetInstanceID() == instanceId);
 
     public void Draw()
     {

@@ -50,16 +50,17 @@ internal sealed class UiAutomation
         return new { command.Action, Done = done, SettingsOpen = SettingsOpen(), Selected = Describe(Selected()), Control = Describe(target) };
     }
 
+    // FindObjectsOfTypeAll also returns assets; only an instance in a loaded scene is used.
+    private static SettingsPanel? Panel()
+    {
+        foreach (var obj in Resources.FindObjectsOfTypeAll(Il2CppType.Of<SettingsPanel>()))
+            if (obj.Cast<SettingsPanel>() is var panel && panel.gameObject.scene.IsValid() && panel.gameObject.scene.isLoaded) return panel;
+        return null;
+    }
+
     private static string Settings(bool open)
     {
-        SettingsPanel? panel = null;
-        // FindObjectsOfTypeAll also returns assets; only an instance in a loaded scene is used.
-        foreach (var obj in Resources.FindObjectsOfTypeAll(Il2CppType.Of<SettingsPanel>()))
-        {
-            var candidate = obj.Cast<SettingsPanel>();
-            if (candidate.gameObject.scene.IsValid() && candidate.gameObject.scene.isLoaded) { panel = candidate; break; }
-        }
-        if (panel == null) throw new ApiFailure(409, "The Settings window is not loaded.");
+        var panel = Panel() ?? throw new ApiFailure(409, "The Settings window is not loaded.");
         var ui = Manager();
         if (panel.IsVisible == open) return open ? "The Settings window was already open." : "The Settings window was already closed.";
         if (open) ui.Open(panel); else ui.Close(panel);
@@ -126,12 +127,7 @@ internal sealed class UiAutomation
     private static UIManager Manager() =>
         UIManager.InstanceExist(out var ui) ? ui : throw new ApiFailure(409, "The UI manager is not loaded.");
 
-    private static bool SettingsOpen()
-    {
-        foreach (var obj in Resources.FindObjectsOfTypeAll(Il2CppType.Of<SettingsPanel>()))
-            if (obj.Cast<SettingsPanel>() is { IsVisible: true } panel && panel.gameObject.scene.IsValid()) return true;
-        return false;
-    }
+    private static bool SettingsOpen() => Panel() is { IsVisible: true };
 
     private static Selectable? Selected()
     {
