@@ -36,14 +36,7 @@ public sealed class SceneEditorModule : IFeatureModule, IReloadableModule, IModu
 
     public void ApplySettings(IReadOnlyDictionary<string, float> values)
     {
-        // Each value is clamped to its setting's bounds; ids it does not know and non-numbers are ignored.
-        float Take(string id, float current)
-        {
-            if (!values.TryGetValue(id, out var value) || !float.IsFinite(value)) return current;
-            var setting = ReadSettings().First(s => s.Id == id);
-            return Math.Clamp(value, setting.Minimum, setting.Maximum);
-        }
-        steps = new Steps(Take(MoveId, steps.Move), Take(RotateId, steps.Rotate));
+        steps = new Steps(values.GetValueOrDefault(MoveId, steps.Move), values.GetValueOrDefault(RotateId, steps.Rotate));
     }
 
     public void Update()

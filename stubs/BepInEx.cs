@@ -8,10 +8,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPluginAttribute : Attribute
     {
-        public BepInPluginAttribute(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
-        public string GUID { get; }
+        public BepInPluginAttribute(string GUID, string Name, string Version) { this.Name = Name; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -65,18 +63,10 @@ namespace BepInEx.Logging
                 file?.WriteLine(line);
             }
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void Dispose() { }
-    }
-
-    public static class Logger
-    {
-        public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
     }
 }
 

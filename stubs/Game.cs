@@ -101,23 +101,7 @@ namespace StandIn
             return new(data);
         }
 
-        // Takes a root (or detaches and takes an object) out of every scene, as an asset or prefab template.
-        public static GameObject Asset(GameObject go)
-        {
-            if (go.transform.parent != null) go.transform.SetParent(null, true);
-            SceneData.Move(go, null);
-            return go;
-        }
-
         // A new GameObject that is in no scene from the start, so its components never Awake.
         public static GameObject NewAsset(string name, bool rectTransform = false) => new(name, rectTransform, null, true);
-
-        public static void Unload(Scene scene)
-        {
-            if (scene.d == null || !SceneData.scenes.Remove(scene.d)) return;
-            scene.d.loaded = false;
-            foreach (var root in scene.d.roots.ToArray()) Lifecycle.Sync(root.gameObject);
-            if (SceneData.active == scene.d) SceneData.active = SceneData.scenes.FirstOrDefault();
-        }
     }
 }

@@ -34,21 +34,17 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         internal abstract Il2CppArrayBase<T> Make(T[] values);
         object StandIn.IRemap.Remap(Func<object?, object?> map) => Make(Array.ConvertAll(items, x => (T)map(x)!));
-        public static implicit operator T[](Il2CppArrayBase<T> array) => array == null ? null! : (T[])array.items.Clone();
     }
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
         public Il2CppReferenceArray(T[] values) : base((T[])values.Clone()) { }
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         internal override Il2CppArrayBase<T> Make(T[] values) => new Il2CppReferenceArray<T>(values);
-        public static implicit operator Il2CppReferenceArray<T>(T[] values) => values == null ? null! : new(values);
     }
 
     public class Il2CppStringArray : Il2CppArrayBase<string>
     {
         public Il2CppStringArray(string[] values) : base((string[])values.Clone()) { }
-        public Il2CppStringArray(long size) : base(new string[size]) { }
         internal override Il2CppArrayBase<string> Make(string[] values) => new Il2CppStringArray(values);
         public static implicit operator Il2CppStringArray(string[] values) => values == null ? null! : new(values);
     }
@@ -79,9 +75,9 @@ namespace Il2CppInterop.Runtime.Injection
         static readonly HashSet<Type> registered = new();
         public static void RegisterTypeInIl2Cpp<T>() where T : class => RegisterTypeInIl2Cpp(typeof(T));
         public static void RegisterTypeInIl2Cpp(Type type) { lock (registered) registered.Add(type); }
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => Known(typeof(T));
         // The stand-in's own types play the game's native classes; others must be registered first.
-        internal static bool Known(Type type) { lock (registered) return type.Assembly == typeof(ClassInjector).Assembly || registered.Contains(type); }
+        internal static bool Known(Type type) => type.Assembly == typeof(ClassInjector).Assembly || Registered(type);
+        internal static bool Registered(Type type) { lock (registered) return registered.Contains(type); }
     }
 }
 
@@ -98,9 +94,6 @@ namespace Il2CppSystem
         internal Type(System.Type type) { Net = type; }
         public string Name => Net.Name;
         public string? FullName => Net.FullName;
-        public string? Namespace => Net.Namespace;
-        public bool IsAssignableFrom(Type other) => Net.IsAssignableFrom(other.Net);
-        public bool IsInstanceOfType(object? value) => Net.IsInstanceOfType(value);
         public override string ToString() => Net.ToString();
     }
 
@@ -124,12 +117,9 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => items.Count;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public void Add(T item) => items.Add(item);
-        public void AddRange(SC.IEnumerable<T> values) => items.AddRange(values);
-        public void Insert(int index, T item) => items.Insert(index, item);
         public bool Remove(T item) => items.Remove(item);
         public void RemoveAt(int index) => items.RemoveAt(index);
         public bool Contains(T item) => items.Contains(item);
-        public int IndexOf(T item) => items.IndexOf(item);
         public void Clear() => items.Clear();
         public T[] ToArray() => items.ToArray();
         public SC.List<T>.Enumerator GetEnumerator() => items.GetEnumerator();
@@ -148,15 +138,10 @@ namespace Il2CppSystem.Collections.Generic
     public class Dictionary<TKey, TValue> : Object, SC.IEnumerable<KeyValuePair<TKey, TValue>> where TKey : notnull
     {
         readonly SC.Dictionary<TKey, TValue> items = new();
-        public int Count => items.Count;
         public TValue this[TKey key] { get => items[key]; set => items[key] = value; }
         public void Add(TKey key, TValue value) => items.Add(key, value);
         public bool Remove(TKey key) => items.Remove(key);
-        public bool ContainsKey(TKey key) => items.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => items.TryGetValue(key, out value!);
-        public void Clear() => items.Clear();
-        public SC.IEnumerable<TKey> Keys => items.Keys;
-        public SC.IEnumerable<TValue> Values => items.Values;
         public Enumerator GetEnumerator() => new(items.ToArray());
         SC.IEnumerator<KeyValuePair<TKey, TValue>> SC.IEnumerable<KeyValuePair<TKey, TValue>>.GetEnumerator() => GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -178,9 +163,7 @@ namespace Il2CppSystem.Collections.Generic
     {
         public LinkedListNode(T value) { Value = value; }
         public T Value { get; set; }
-        public LinkedList<T>? List { get; internal set; }
         public LinkedListNode<T>? Next { get; internal set; }
-        public LinkedListNode<T>? Previous { get; internal set; }
     }
 
     public class LinkedList<T> : Object, SC.IEnumerable<T>
@@ -190,17 +173,10 @@ namespace Il2CppSystem.Collections.Generic
         public int Count { get; private set; }
         public LinkedListNode<T> AddLast(T value)
         {
-            var node = new LinkedListNode<T>(value) { List = this, Previous = Last };
+            var node = new LinkedListNode<T>(value);
             if (Last != null) Last.Next = node; else First = node;
             Last = node; Count++;
             return node;
-        }
-        public void Remove(LinkedListNode<T> node)
-        {
-            if (node.List != this) throw new InvalidOperationException("The node is not in this list.");
-            if (node.Previous != null) node.Previous.Next = node.Next; else First = node.Next;
-            if (node.Next != null) node.Next.Previous = node.Previous; else Last = node.Previous;
-            node.List = null; node.Next = node.Previous = null; Count--;
         }
         public SC.IEnumerator<T> GetEnumerator() { for (var n = First; n != null; n = n.Next) yield return n.Value; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -113,7 +113,7 @@ namespace Nivalis.InventorySystem
     }
 
     public class ItemTypeAmount : Il2CppSystem.Object { public ItemType? type; public int amount; }
-    public class ItemInstance : Il2CppSystem.Object { public ItemType? type; }
+    public class ItemInstance : Il2CppSystem.Object { }
     public class ItemStack : Il2CppSystem.Object { public ItemType? _type; public IL.List<ItemInstance>? _instanceData; }
     public class ItemCollection : Il2CppSystem.Object { public IL.LinkedList<ItemStack>? _items; }
 
@@ -128,7 +128,7 @@ namespace Nivalis.InventorySystem
             _items ??= new() { _items = new() };
             _items._items ??= new();
             var stack = new ItemStack { _type = type, _instanceData = new() };
-            for (var i = 0; i < count; i++) stack._instanceData.Add(new ItemInstance { type = type });
+            for (var i = 0; i < count; i++) stack._instanceData.Add(new ItemInstance());
             _items._items.AddLast(stack);
             return stack;
         }
@@ -222,7 +222,7 @@ namespace StandIn
             if (Str(e, "displayName") is { } display)
                 item.locObjRef = new() { Obj = new() { displayName = display, description = Str(e, "description") } };
             item.isPlayerStorable = flags.Contains("storable"); item.isUseable = flags.Contains("useable");
-            item.isEquippable = flags.Contains("equippable"); item.isIngredient = flags.Contains("ingredient");
+            item.isIngredient = flags.Contains("ingredient");
             item.isFurniture = flags.Contains("furniture"); item.isFish = flags.Contains("fish");
             items[item.name] = item;
         }
@@ -240,7 +240,7 @@ namespace StandIn
                 meals[meal.name] = meal;
                 meal.guid = Guid(e);
                 meal.recipeType = Enum<RecipeType>(e, "type");
-                meal.disabled = Flag(e, "disabled"); meal.playerOnly = Flag(e, "playerOnly");
+                meal.playerOnly = Flag(e, "playerOnly");
                 meal.unlockCost = Int(e, "unlockCost");
                 meal.output = Amount(Get(e, "output"));
                 meal.inputsNew = new();
@@ -278,7 +278,7 @@ namespace StandIn
             foreach (var e in Items(json, "definitions"))
             {
                 var objectives = Items(e, "objectives").ToList();
-                Quest quest = objectives.Count > 0 || Flag(e, "custom") ? Asset<CustomQuest>(Str(e, "id")) : Asset<Quest>(Str(e, "id"));
+                Quest quest = objectives.Count > 0 ? Asset<CustomQuest>(Str(e, "id")) : Asset<Quest>(Str(e, "id"));
                 quest.guid = Guid(e);
                 quest.ArticyQuestGuid = Str(e, "articyGuid");
                 quest.Title = Str(e, "title"); quest.Description = Str(e, "description");
@@ -295,7 +295,7 @@ namespace StandIn
                         custom.subQuests.Add(sub);
                     }
                 }
-                if (!Flag(e, "unregistered")) QuestDatabase._allItems.Add(quest);
+                QuestDatabase._allItems.Add(quest);
                 quests[quest.name] = quest;
             }
             if (json.ValueKind != JsonValueKind.Object) return;
@@ -307,10 +307,10 @@ namespace StandIn
                     var runtime = new RuntimeQuest
                     {
                         Quest = quest, QuestNumber = Int(e, "number"), pinned = Flag(e, "pinned"),
-                        currentState = e.TryGetProperty("state", out _) ? Enum<QuestState>(e, "state") : key == "active" ? QuestState.Active : QuestState.Completed
+                        currentState = key == "active" ? QuestState.Active : QuestState.Completed
                     };
                     foreach (var o in Items(e, "objectives")) AddObjective(runtime, quest as CustomQuest, o);
-                    list.Add(Str(e, "key") ?? (quest != null ? QuestManager.KeyOf(quest) : null) ?? throw new InvalidDataException("Runtime quest needs a key or a known quest."), runtime);
+                    list.Add((quest != null ? QuestManager.KeyOf(quest) : null) ?? throw new InvalidDataException("Runtime quest needs a key or a known quest."), runtime);
                 }
         }
 
@@ -320,10 +320,9 @@ namespace StandIn
             SubQuest? definition = null;
             if (quest?.subQuests != null) foreach (var s in quest.subQuests) if (s.articyId == id) definition = s;
             if (definition == null) throw new InvalidDataException($"Runtime objective '{id}' is not an objective of its quest.");
-            var tracker = new SubQuestTracker { _WasSkipped_k__BackingField = Flag(o, "skipped") };
+            var tracker = new SubQuestTracker();
             var state = Str(o, "list") ?? "active";
-            tracker._State_k__BackingField = o.TryGetProperty("state", out _) ? Enum<SubQuestState>(o, "state")
-                : state == "completed" ? SubQuestState.Completed : state == "paused" ? SubQuestState.Paused : SubQuestState.Active;
+            tracker._State_k__BackingField = state == "completed" ? SubQuestState.Completed : state == "paused" ? SubQuestState.Paused : SubQuestState.Active;
             if (!o.TryGetProperty("initialized", out var init) || init.ValueKind == JsonValueKind.True)
                 tracker.Initialize(definition, Int(o, "count"), Items(o, "progress").Select(p => new SubQuest.ProgressDisplayInfo
                 {

@@ -58,7 +58,6 @@ namespace Nivalis.Dialogue
         }
 
         public bool TextFullyShown => contentText.maxVisibleCharacters >= (contentText.text ?? "").Length;
-        public void RevealText() => contentText.maxVisibleCharacters = (contentText.text ?? "").Length;
 
         // Opens the window on the tree's first line (running the condition/script nodes before it); false when the
         // tree ends before any line. source is the character's interaction, if the dialogue is theirs.

@@ -33,19 +33,11 @@ namespace StandIn
             {
                 var id = Str(t, "id") ?? throw Bad("A dialogue tree needs an id.");
                 foreach (var n in Items(t, "nodes")) nodes.Add(Str(n, "id") ?? throw Bad($"A node of tree '{id}' needs an id."), ReadNode(n, links, Link));
-                IDialogueTree tree;
-                if (Str(t, "entry") == null && Str(t, "logic") != null)
-                    tree = new LogicOnlyStoryTree { articyGuid = id };
-                else
-                    tree = new DialogueTree { articyGuid = id };
+                var tree = new DialogueTree { articyGuid = id };
                 links.Add(() =>
                 {
-                    if (tree is DialogueTree d)
-                    {
-                        d.entryRoot = Link(Str(t, "entry")); d.logicObj = Node(Str(t, "logic"));
-                        foreach (var loose in Items(t, "loose")) d.looseRoots.Add(Link(loose.GetString()));
-                    }
-                    else ((LogicOnlyStoryTree)tree).logicObj = Node(Str(t, "logic"));
+                    tree.entryRoot = Link(Str(t, "entry"));
+                    foreach (var loose in Items(t, "loose")) tree.looseRoots.Add(Link(loose.GetString()));
                 });
                 // The game indexes a tree by its name; the world file may name it by id or name.
                 trees.Add(id, tree);
@@ -62,7 +54,7 @@ namespace StandIn
                 var conversation = conversations[id] = new Conversation
                 {
                     guid = id, convName = Str(c, "name"), _Description_k__BackingField = Str(c, "description"),
-                    speakerName = Str(c, "speaker"), isConditionNode = Flag(c, "conditionNode"),
+                    speakerName = Str(c, "speaker"),
                     dialogueTree = Str(c, "tree") is { } tree ? Wrapper<IDialogueTree>.Of(trees.TryGetValue(tree, out var found) ? found : throw Bad($"Unknown dialogue tree '{tree}'.")) : null
                 };
                 StoryArc arc = null;
@@ -140,7 +132,7 @@ namespace StandIn
                             plainObj = new DialogueChoice
                             {
                                 ArticyGUID = Str(c, "id"), choiceText = Text(c, "text"), nextDialogue = link(Str(c, "next")),
-                                rawConditionScript = Str(c, "condition"), choiceCondition = Condition(Str(c, "condition")), invertCondition = Flag(c, "invert")
+                                rawConditionScript = Str(c, "condition"), choiceCondition = Condition(Str(c, "condition"))
                             }
                         });
             });

@@ -11,8 +11,7 @@ namespace Nivalis
 {
     public struct OptionalFloat
     {
-        public float value; public bool enabled;
-        public OptionalFloat(float value, bool enabled) { this.value = value; this.enabled = enabled; }
+        public OptionalFloat(float value, bool enabled) { }
     }
 
     public enum Ease { Linear, InOutQuad, OutCubic }
@@ -63,14 +62,6 @@ namespace Nivalis
         }
         public void Open(UIPanel panel) => panel.SetVisible(true);
         public void Close(UIPanel panel) => panel.SetVisible(false);
-        // Closes the topmost open panel if it may be closed with cancel; false when there is none or it may not.
-        public bool CloseTopmost()
-        {
-            var top = Topmost();
-            if (top == null || !top.closeWithCancel) return false;
-            top.SetVisible(false);
-            return true;
-        }
         UIPanel Topmost()
         {
             for (var i = _openPanels.Count - 1; i >= 0; i--) if (_openPanels[i] != null) return _openPanels[i];

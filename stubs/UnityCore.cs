@@ -11,8 +11,6 @@ namespace UnityEngine
 {
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
 
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent(Type type) : Attribute { public Type m_Type0 = type; }
 
@@ -38,12 +36,9 @@ namespace UnityEngine
 
         public static bool operator ==(Object? a, Object? b) => (a is null || a.destroyed) ? (b is null || b.destroyed) : !(b is null || b.destroyed) && ReferenceEquals(a, b);
         public static bool operator !=(Object? a, Object? b) => !(a == b);
-        public static implicit operator bool(Object? o) => o != null;
 
         public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
-            Cloner.Clone(original, parent, instantiateInWorldSpace);
         public static void Destroy(Object obj) { if (obj != null) StandIn.Game.QueueDestroy(obj); }
         public static void DestroyImmediate(Object obj) => Lifecycle.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
@@ -93,10 +88,8 @@ namespace UnityEngine
         // Awake/Update run only for objects active in a loaded scene, never for assets.
         internal bool Live => !destroyed && activeInHierarchy && tr.root.go.sd is { loaded: true };
         public void SetActive(bool value) { if (self != value) { self = value; Lifecycle.Sync(this); } }
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Il2CppSystem.Type type) => AddComponent(type.Net);
         internal Component AddComponent(Type type)
         {
             if (destroyed) throw new InvalidOperationException("The object has been destroyed.");
@@ -109,7 +102,9 @@ namespace UnityEngine
                 throw new NotSupportedException($"Type {type.FullName} is not registered in Il2Cpp; call ClassInjector.RegisterTypeInIl2Cpp first.");
             foreach (RequireComponent need in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (comps.All(c => !need.m_Type0.IsInstanceOfType(c))) AddComponent(need.m_Type0);
-            var component = (Component)Activator.CreateInstance(type)!;
+            // A type registered with ClassInjector is created through its IntPtr constructor, as Il2CppInterop does.
+            var component = (Component)(Il2CppInterop.Runtime.Injection.ClassInjector.Registered(type)
+                ? Activator.CreateInstance(type, IntPtr.Zero) : Activator.CreateInstance(type))!;
             component.go = this;
             comps.Add(component);
             Lifecycle.SyncOne(component, Live);
@@ -143,7 +138,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => comps.OfType<T>().FirstOrDefault()!;
-        public Component GetComponent(Il2CppSystem.Type type) => comps.FirstOrDefault(type.Net.IsInstanceOfType)!;
         public T[] GetComponents<T>() where T : class => comps.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class =>
             Walk(includeInactive).SelectMany(g => g.comps.OfType<T>()).FirstOrDefault()!;
@@ -163,10 +157,7 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.tr;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() where T : class => go.GetComponent<T>();
-        public Component GetComponent(Il2CppSystem.Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() where T : class => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => go.GetComponentsInChildren<T>(includeInactive);
@@ -211,13 +202,6 @@ namespace UnityEngine
         public int GetSiblingIndex() => Siblings.IndexOf(this);
         public void SetSiblingIndex(int index) { var s = Siblings; s.Remove(this); s.Insert(Math.Clamp(index, 0, s.Count), this); }
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.parentT) if (t == parent) return true; return false; }
-        public Transform Find(string path)
-        {
-            var t = this;
-            foreach (var part in path.Split('/'))
-                if ((t = t.kids.FirstOrDefault(k => k.name == part)!) == null) return null!;
-            return t;
-        }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -236,8 +220,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentT == null ? ls : Vector3.Scale(parentT.lossyScale, ls);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
@@ -245,8 +227,6 @@ namespace UnityEngine
             var q = Quaternion.AngleAxis(angle, axis);
             if (relativeTo == Space.World) rotation = q * rotation; else lr = lr * q;
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform? parent, bool worldPositionStays)
         {
             if (ReferenceEquals(parent, parentT)) return;
@@ -281,8 +261,6 @@ namespace UnityEngine
         static float scale = 1;
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float deltaTime => Step * scale;
-        public static float unscaledDeltaTime => Step;
         public static float timeScale { get => scale; set => scale = Math.Max(0, value); }
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
@@ -294,20 +272,16 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         internal static void Set(int w, int h) { width = w; height = h; }
-        public static void SetResolution(int width, int height, bool fullscreen) => Set(width, height);
     }
 
     public static class Application
     {
         public static bool isFocused => true;
-        public static bool isPlaying => true;
     }
 
     public static class Debug
     {
         static readonly BepInEx.Logging.ManualLogSource log = new("Unity Log");
-        public static void Log(object message) => log.LogInfo(message);
-        public static void LogWarning(object message) => log.LogWarning(message);
         public static void LogError(object message) => log.LogError(message);
         public static void LogException(Exception exception) => log.LogError(exception);
     }
@@ -498,8 +472,6 @@ namespace UnityEngine.SceneManagement
         public bool Equals(Scene other) => ReferenceEquals(d, other.d);
         public override bool Equals(object? o) => o is Scene s && Equals(s);
         public override int GetHashCode() => handle;
-        public static bool operator ==(Scene a, Scene b) => a.Equals(b);
-        public static bool operator !=(Scene a, Scene b) => !a.Equals(b);
         public override string ToString() => name ?? "(invalid scene)";
     }
 
@@ -531,21 +503,17 @@ namespace UnityEngine.Events
     {
         internal readonly List<Delegate> calls = new();
         public void RemoveAllListeners() => calls.Clear();
-        // Stand-in helper: the number of runtime listeners.
-        public int ListenerCount => calls.Count;
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void Invoke() { foreach (UnityAction call in calls.ToArray()) call(); }
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in calls.ToArray()) call(arg0); }
     }
 }

@@ -16,11 +16,10 @@ namespace UnityEngine.InputSystem
     public class Keyboard
     {
         public static Keyboard current { get; } = new();
-        readonly Dictionary<Key, KeyControl> keys = Enum.GetValues<Key>().ToDictionary(k => k, k => new KeyControl(k));
-        Keyboard() { ctrlKey = new EitherControl(this[Key.LeftCtrl], this[Key.RightCtrl]); shiftKey = new EitherControl(this[Key.LeftShift], this[Key.RightShift]); }
+        readonly Dictionary<Key, KeyControl> keys = Enum.GetValues<Key>().ToDictionary(k => k, k => new KeyControl());
+        Keyboard() { ctrlKey = new EitherControl(this[Key.LeftCtrl], this[Key.RightCtrl]); }
         public KeyControl this[Key key] => keys[key];
         public ButtonControl ctrlKey { get; }
-        public ButtonControl shiftKey { get; }
         public KeyControl f5Key => this[Key.F5]; public KeyControl f7Key => this[Key.F7]; public KeyControl f8Key => this[Key.F8];
         public KeyControl f9Key => this[Key.F9]; public KeyControl f10Key => this[Key.F10];
         public KeyControl pageUpKey => this[Key.PageUp]; public KeyControl pageDownKey => this[Key.PageDown];
@@ -29,7 +28,6 @@ namespace UnityEngine.InputSystem
         public KeyControl deleteKey => this[Key.Delete]; public KeyControl backspaceKey => this[Key.Backspace];
         public KeyControl leftArrowKey => this[Key.LeftArrow]; public KeyControl rightArrowKey => this[Key.RightArrow];
         public KeyControl upArrowKey => this[Key.UpArrow]; public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl]; public KeyControl rightCtrlKey => this[Key.RightCtrl];
         public KeyControl enterKey => this[Key.Enter]; public KeyControl escapeKey => this[Key.Escape];
 
         sealed class EitherControl(ButtonControl a, ButtonControl b) : ButtonControl
@@ -44,41 +42,17 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; } = new();
         public Vector2Control position { get; } = new();
         public ButtonControl leftButton { get; } = new();
-        public ButtonControl rightButton { get; } = new();
     }
 
-    public enum InputActionType { Value, Button, PassThrough }
 
     // A game input action; a "<Keyboard>/key" or "<Mouse>/leftButton" binding makes it read that control.
     public class InputAction : Il2CppSystem.Object
     {
         static readonly List<InputAction> actions = new();
-        readonly string? binding;
-        public InputAction(string name = null!, InputActionType type = InputActionType.Value, string binding = null!)
-        {
-            this.name = name ?? "";
-            this.type = type;
-            this.binding = binding;
-            lock (actions) actions.Add(this);
-        }
-        public string name { get; }
-        public InputActionType type { get; }
+        public InputAction() { lock (actions) actions.Add(this); }
         public bool enabled { get; private set; }
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
-        ButtonControl? Control
-        {
-            get
-            {
-                var path = binding?.Split('/');
-                if (path is not { Length: 2 }) return null;
-                if (path[0] == "<Mouse>") return path[1] switch { "leftButton" => Mouse.current.leftButton, "rightButton" => Mouse.current.rightButton, _ => null };
-                return path[0] == "<Keyboard>" && Enum.TryParse<Key>(path[1], true, out var key) ? Keyboard.current[key] : null;
-            }
-        }
-        public bool triggered => WasPressedThisFrame();
-        public bool WasPressedThisFrame() => enabled && Control?.wasPressedThisFrame == true;
-        public bool IsPressed() => enabled && Control?.isPressed == true;
         internal static InputAction[] All() { lock (actions) return actions.ToArray(); }
     }
 
@@ -99,8 +73,6 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(Key key) { keyCode = key; }
-        public Key keyCode { get; }
     }
 
     public class Vector2Control

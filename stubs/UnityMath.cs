@@ -12,19 +12,9 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
-        public static Vector2 up => new(0, 1);
-        public static Vector2 right => new(1, 0);
-        public float sqrMagnitude => x * x + y * y;
-        public float magnitude => MathF.Sqrt(sqrMagnitude);
-        public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
@@ -37,7 +27,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0) { }
         internal N.Vector3 Num => new(x, y, z);
         internal static Vector3 From(N.Vector3 v) => new(v.X, v.Y, v.Z);
         public static Vector3 zero => new(0, 0, 0);
@@ -50,7 +39,6 @@ namespace UnityEngine
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => N.Vector3.Dot(a.Num, b.Num);
-        public static Vector3 Cross(Vector3 a, Vector3 b) => From(N.Vector3.Cross(a.Num, b.Num));
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => From(N.Vector3.Min(a.Num, b.Num));
         public static Vector3 Max(Vector3 a, Vector3 b) => From(N.Vector3.Max(a.Num, b.Num));
@@ -58,7 +46,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -82,28 +69,6 @@ namespace UnityEngine
         public static Quaternion AngleAxis(float angle, Vector3 axis) =>
             axis.sqrMagnitude < 1e-12f ? identity : From(N.Quaternion.CreateFromAxisAngle(N.Vector3.Normalize(axis.Num), angle * Mathf.Deg2Rad));
         public static Quaternion Inverse(Quaternion q) => From(N.Quaternion.Inverse(q.Num));
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
-        {
-            var f = N.Vector3.Normalize(forward.Num);
-            var r = N.Vector3.Cross(up.Num, f);
-            r = r.LengthSquared() < 1e-12f ? N.Vector3.Cross(N.Vector3.UnitX, f) : N.Vector3.Normalize(r);
-            var u = N.Vector3.Cross(f, r);
-            return From(N.Quaternion.CreateFromRotationMatrix(new N.Matrix4x4(r.X, r.Y, r.Z, 0, u.X, u.Y, u.Z, 0, f.X, f.Y, f.Z, 0, 0, 0, 0, 1)));
-        }
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float m12 = 2 * (y * z - x * w), m10 = 2 * (x * y + z * w), m11 = 1 - 2 * (x * x + z * z);
-                float m02 = 2 * (x * z + y * w), m22 = 1 - 2 * (x * x + y * y);
-                float ex = MathF.Asin(Mathf.Clamp(-m12, -1, 1)), ey, ez;
-                if (MathF.Abs(m12) < 0.99999f) { ey = MathF.Atan2(m02, m22); ez = MathF.Atan2(m10, m11); }
-                else { ey = MathF.Atan2(-(2 * (x * z - y * w)), 1 - 2 * (y * y + z * z)); ez = 0; }
-                static float Deg(float r) { var d = r * Mathf.Rad2Deg % 360; return d < 0 ? d + 360 : d; }
-                return new(Deg(ex), Deg(ey), Deg(ez));
-            }
-        }
         public static Quaternion operator *(Quaternion a, Quaternion b) => From(a.Num * b.Num);
         public static Vector3 operator *(Quaternion q, Vector3 v) => Vector3.From(N.Vector3.Transform(v.Num, q.Num));
     }
@@ -113,18 +78,11 @@ namespace UnityEngine
     {
         internal N.Matrix4x4 M;
         internal Matrix4x4(N.Matrix4x4 m) { M = m; }
-        public static Matrix4x4 identity => new(N.Matrix4x4.Identity);
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) =>
             new(N.Matrix4x4.CreateScale(s.Num) * N.Matrix4x4.CreateFromQuaternion(q.Num) * N.Matrix4x4.CreateTranslation(pos.Num));
         public Matrix4x4 inverse => N.Matrix4x4.Invert(M, out var inv) ? new(inv) : new(new N.Matrix4x4());
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new(b.M * a.M);
         public Vector3 MultiplyPoint3x4(Vector3 p) => Vector3.From(N.Vector3.Transform(p.Num, M));
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            var v = N.Vector4.Transform(new N.Vector4(p.Num, 1), M);
-            return Vector3.From(new N.Vector3(v.X, v.Y, v.Z) / v.W);
-        }
-        public Vector3 MultiplyVector(Vector3 v) => Vector3.From(N.Vector3.TransformNormal(v.Num, M));
     }
 
     public struct Bounds
@@ -137,8 +95,6 @@ namespace UnityEngine
         public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * .5f; center = min + extents; }
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
         // Slab test; distance is the entry distance (negative when the ray starts inside).
         public bool IntersectRay(Ray ray, out float distance)
         {
@@ -169,14 +125,12 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public struct Rect
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
         public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
         public Vector2 center => new(x + width / 2, y + height / 2);
@@ -189,24 +143,12 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b, float a = 1) { }
         public static Color white => new(1, 1, 1);
-        public static Color black => new(0, 0, 0);
-        public static Color clear => new(0, 0, 0, 0);
     }
 
     public static class Mathf
     {
-        public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180, Rad2Deg = 180 / MathF.PI, Infinity = float.PositiveInfinity;
-        public static float Abs(float v) => MathF.Abs(v);
-        public static float Min(float a, float b) => MathF.Min(a, b);
-        public static float Max(float a, float b) => MathF.Max(a, b);
-        public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
-        public static float Clamp01(float v) => Clamp(v, 0, 1);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static int RoundToInt(float v) => (int)MathF.Round(v);
-        public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1e-30f);
+        public const float Deg2Rad = MathF.PI / 180, Infinity = float.PositiveInfinity;
     }
 }

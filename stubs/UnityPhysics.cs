@@ -17,7 +17,6 @@ namespace UnityEngine
         public Bounds bounds;
         public int subMeshCount = 1;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
-        public int vertexCount => verts.Length;
         public void RecalculateBounds()
         {
             bounds = verts.Length == 0 ? default : new(verts[0], Vector3.zero);
@@ -28,8 +27,6 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material() { }
-        public Material(Material source) { name = source.name; color = source.color; }
-        public Color color = Color.white;
     }
 
     public class PhysicMaterial : Object { }
@@ -37,45 +34,28 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> values = new();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
-        public void SetColor(string name, Color value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) ? (Color)v : default;
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
-        [NonSerialized] Dictionary<int, MaterialPropertyBlock>? blocks;
-        public bool enabled = true, forceRenderingOff, receiveShadows = true;
+        public bool forceRenderingOff, receiveShadows = true;
         public Material[] sharedMaterials = Array.Empty<Material>();
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         // Set by whoever builds a statically batched scene; read-only in the engine.
         public bool isPartOfStaticBatch;
         public int subMeshStartIndex;
-        public Material sharedMaterial
-        {
-            get => sharedMaterials.Length == 0 ? null! : sharedMaterials[0];
-            set { if (sharedMaterials.Length == 0) sharedMaterials = new[] { value }; else sharedMaterials[0] = value; }
-        }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         internal virtual Mesh? LocalMesh => GetComponent<MeshFilter>()?.sharedMesh;
         public Bounds bounds => LocalMesh is { } m ? m.bounds.Transformed(localToWorldMatrix) : new(transform.position, Vector3.zero);
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
             properties.Clear();
-            if (blocks != null && blocks.TryGetValue(materialIndex, out var b)) foreach (var (k, v) in b.values) properties.values[k] = v;
-        }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            var copy = new MaterialPropertyBlock();
-            foreach (var (k, v) in properties.values) copy.values[k] = v;
-            (blocks ??= new())[materialIndex] = copy;
         }
     }
 
@@ -91,18 +71,14 @@ namespace UnityEngine
     {
         public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
         {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
             this.renderers = renderers;
-            fadeTransitionWidth = 0;
         }
-        public float screenRelativeTransitionHeight, fadeTransitionWidth;
         public Renderer[] renderers;
     }
 
     public class LODGroup : Component
     {
         LOD[] lods = Array.Empty<LOD>();
-        public bool enabled = true;
         public LOD[] GetLODs() => (LOD[])lods.Clone();
         public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
     }
@@ -111,7 +87,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic;
     }
 
     public abstract class Collider : Component
@@ -120,7 +95,6 @@ namespace UnityEngine
         public PhysicMaterial sharedMaterial;
         internal abstract Bounds LocalBounds { get; }
         public Bounds bounds => LocalBounds.Transformed(transform.localToWorldMatrix);
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
     }
 
     public class BoxCollider : Collider
@@ -161,9 +135,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Transform transform => collider == null ? null! : collider.transform;
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public static class Physics
@@ -185,7 +156,7 @@ namespace UnityEngine
                 if (!box.IntersectRay(ray, out var d) || d < 0 || d > best) continue;
                 best = d;
                 found = true;
-                hitInfo = new RaycastHit { collider = c, distance = d, point = ray.GetPoint(d) };
+                hitInfo = new RaycastHit { collider = c };
             }
             return found;
         }
@@ -194,7 +165,7 @@ namespace UnityEngine
     // A perspective camera looking down its transform's forward axis; screen origin bottom-left.
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60, nearClipPlane = .3f, farClipPlane = 1000;
+        public float fieldOfView = 60, nearClipPlane = .3f;
         public static Camera main => Object.All().OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.gameObject.Live && c.gameObject.tag == "MainCamera")!;
         public float aspect => (float)Screen.width / Screen.height;
         float TanHalf => MathF.Tan(fieldOfView * .5f * Mathf.Deg2Rad);
@@ -272,7 +243,7 @@ namespace UnityEngine
 
     public sealed class GUISkin : ScriptableObject
     {
-        public GUIStyle label = new(), box = new(), button = new();
+        public GUIStyle label = new(), box = new();
     }
 
     // Immediate-mode GUI: each call is recorded in StandIn.Game's list for the frame; nothing is clicked.
@@ -284,8 +255,6 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style) => StandIn.Game.RecordGui("Label", position, text);
         public static void Box(Rect position, string text) => Box(position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => StandIn.Game.RecordGui("Box", position, text);
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) { StandIn.Game.RecordGui("Button", position, text); return false; }
     }
 
     // Writes a blank (black) but complete PNG of the screen's size at the end of the frame; there is no renderer.

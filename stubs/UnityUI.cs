@@ -93,8 +93,6 @@ namespace UnityEngine
             }
         }
     }
-
-    public sealed class Sprite : Object { }
 }
 
 namespace UnityEngine.EventSystems
@@ -106,14 +104,12 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentEventSystem = eventSystem; }
-        public EventSystem currentEventSystem { get; }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position { get; set; }
     }
 
     // Processes the pointer and keyboard each frame: clicks raycast the UI, arrows move the selection, Enter submits.
@@ -195,7 +191,6 @@ namespace UnityEngine.UI
     {
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -207,13 +202,11 @@ namespace UnityEngine.UI
     {
         public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
         public static ColorBlock defaultColorBlock => new()
         {
-            normalColor = Color.white, highlightedColor = new(.96f, .96f, .96f), pressedColor = new(.78f, .78f, .78f),
-            selectedColor = new(.96f, .96f, .96f), disabledColor = new(.78f, .78f, .78f, .5f)
+            normalColor = Color.white, highlightedColor = new(.96f, .96f, .96f),
+            disabledColor = new(.78f, .78f, .78f, .5f)
         };
     }
 
@@ -278,7 +271,6 @@ namespace UnityEngine.UI
         public class ToggleEvent : UnityEvent<bool> { }
         bool on;
         ToggleGroup toggleGroup;
-        public Graphic graphic;
         public ToggleEvent onValueChanged { get; set; } = new();
         public ToggleGroup group { get => toggleGroup; set => toggleGroup = value; }
         public bool isOn { get => on; set => Set(value, true); }
@@ -321,16 +313,11 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable = true;
     }
 
     public class Image : MaskableGraphic
     {
-        public Sprite sprite;
     }
-
-    public class GraphicRaycaster : UIBehaviour { }
-    public class CanvasScaler : UIBehaviour { }
 
     public class LayoutElement : UIBehaviour
     {
@@ -409,7 +396,6 @@ namespace TMPro
         public float fontSize = 36;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public int maxVisibleCharacters = 99999;
-        public bool enableWordWrapping = true;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

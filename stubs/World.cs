@@ -67,7 +67,6 @@ namespace StandIn
         {
             t.localPosition = Vec(e, "position", Vector3.zero);
             t.localRotation = Quaternion.Euler(Vec(e, "rotation", Vector3.zero));
-            t.localScale = Vec(e, "scale", Vector3.one);
         }
         static GameObject Child(string name, Transform parent, Vector3 localPosition = default)
         {
@@ -86,9 +85,7 @@ namespace StandIn
             Place(player.transform, p);
             manager.LocalPlayer = new PlayerManager.Player { Character = player.AddComponent<PlayerCharacter>() };
             // The game's controls, enabled while the player plays.
-            foreach (var (name, binding) in new[] { ("Move", "<Keyboard>/w"), ("Look", "<Mouse>/delta"), ("Interact", "<Keyboard>/e"),
-                         ("Jump", "<Keyboard>/space"), ("Pause", "<Keyboard>/escape") })
-                new InputAction(name, binding: binding).Enable();
+            for (var i = 0; i < 5; i++) new InputAction().Enable();
             GameData.AttachPlayer(player, root);
         }
 
@@ -103,12 +100,10 @@ namespace StandIn
             box.center = new Vector3(0, .9f, 0); box.size = new Vector3(.6f, 1.8f, .6f);
             var talk = go.AddComponent<CharacterCommunication>();
             talk.IsConversation = Flag(c, "inConversation");
-            talk.IsPlayerDialogue = Flag(c, "playerDialogue");
             if (Flag(c, "head", true)) talk.Head = Child("Head", go.transform, new Vector3(0, 1.6f, 0)).transform;
             if (Flag(c, "vendor")) go.AddComponent<Vendor>();
-            if (Flag(c, "pooledVendor")) go.AddComponent<PooledVendor>();
             if (Flag(c, "working")) go.AddComponent<WorkTask>();
-            if (Flag(c, "nameDisplay", true)) NameDisplay(go, c);
+            NameDisplay(go, c);
             Dialogues.Attach(go, c);
             if (!Flag(c, "active", true)) go.SetActive(false);
         }
@@ -220,7 +215,7 @@ namespace StandIn
             toggle.targetGraphic = Img(go, new Color(.2f, .19f, .17f, 1));
             var on = Ui("Selected", go.transform);
             Put(on, Vector2.zero, new Vector2(1, 0), new Vector2(0, 3), new Vector2(0, 6));
-            toggle.graphic = Img(on, new Color(.9f, .7f, .3f, 1));
+            Img(on, new Color(.9f, .7f, .3f, 1));
             toggle.group = group;
             go.AddComponent<UIInteractionSounds>();
             Text(go, text, true);
@@ -240,7 +235,7 @@ namespace StandIn
             toggle.targetGraphic = Img(box, new Color(.25f, .23f, .2f, 1));
             var check = Ui("Checkmark", box.transform);
             Put(check, Vector2.zero, Vector2.one, Vector2.zero, new Vector2(-10, -10));
-            toggle.graphic = Img(check, new Color(.9f, .7f, .3f, 1));
+            Img(check, new Color(.9f, .7f, .3f, 1));
             Text(go, text, true).alignment = TextAlignmentOptions.Left;
             return toggle;
         }

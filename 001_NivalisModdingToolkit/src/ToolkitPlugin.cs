@@ -50,6 +50,8 @@ public sealed class ToolkitDriver : MonoBehaviour
     private string? status;
     private Action<string> log = _ => { };
 
+    public ToolkitDriver(IntPtr pointer) : base(pointer) { }
+
     internal void Begin(ModuleInfo[] admitted, string[] skippedModules, Action<string> logger)
     {
         modules = admitted;

@@ -55,8 +55,6 @@ internal sealed class ApiServer : IDisposable
         {
             var request = context.Request;
             var path = request.Url!.AbsolutePath.TrimEnd('/');
-            // The listener has already answered 411 to a POST without a length; such a request is not run.
-            if (context.Response.StatusCode == 411) continue;
             try
             {
                 if (!routes.TryGetValue((request.HttpMethod, path), out var handler))

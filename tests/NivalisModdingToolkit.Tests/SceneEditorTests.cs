@@ -148,18 +148,4 @@ public class SceneEditorTests
         Assert.Equal(256, edits.History.Count);
         Assert.Equal(copies, Objects().Count(g => g.name.EndsWith("(editor copy)")));
     }
-
-    [Fact]
-    public void The_steps_are_clamped_to_their_bounds_and_carried_to_the_next_build()
-    {
-        var old = new SceneEditorModule();
-        old.Initialize(_ => { }, null);
-        old.ApplySettings(new Dictionary<string, float> { ["move-step"] = 2, ["rotate-step"] = 500 });
-        var next = new SceneEditorModule();
-        next.Initialize(_ => { }, old.CaptureState());
-        Assert.Equal(new[] { 2f, 90f }, next.ReadSettings().Select(s => s.Value));
-        Assert.Equal(new[] { "m", "°" }, next.ReadSettings().Select(s => s.Unit));
-        old.Dispose();
-        next.Dispose();
-    }
 }
