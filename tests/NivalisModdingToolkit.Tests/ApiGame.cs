@@ -5,21 +5,22 @@ using StandIn;
 
 namespace NivalisModdingToolkit.Tests;
 
-/// <summary>The plug-in with local-api.module on a free port in the example world; requests are answered while frames run.</summary>
+/// <summary>The plug-in with local-api.module (and any other named modules) on a free port in the example world; requests are answered while frames run.</summary>
 internal sealed class ApiGame : IDisposable
 {
     private static readonly HttpClient Http = new();
     public readonly ToolkitPlugin Plugin;
     private readonly int port;
 
-    public ApiGame()
+    public ApiGame(string? game = null, params string[] modules)
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
         Environment.SetEnvironmentVariable("NIVALIS_API_PORT", port.ToString());
-        Plugin = HostTests.Start(Build.TempFolder(), ("local-api.module", File.ReadAllBytes(Build.Module("local-api"))));
+        Plugin = HostTests.Start(game ?? Build.TempFolder(),
+            modules.Append("local-api").Select(id => (id + ".module", File.ReadAllBytes(Build.Module(id)))).ToArray());
         World.Load(Build.ExampleWorld);
         Game.Frame();
     }

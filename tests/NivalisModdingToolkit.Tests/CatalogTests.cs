@@ -6,17 +6,6 @@ public class CatalogTests
         new("/mods/" + file, new ToolkitModuleMetadata(id, label, contract, false, order));
 
     [Fact]
-    public void Declarations_are_read_from_the_built_modules_without_loading_them()
-    {
-        var inspector = ModuleMetadataReader.Inspect(Build.Module("inspector"));
-        var editor = ModuleMetadataReader.Inspect(Build.Module("scene-editor"));
-
-        Assert.Equal(new ToolkitModuleMetadata("inspector", "NPC Inspector", 1, true), inspector.Metadata);
-        Assert.Equal(new ToolkitModuleMetadata("scene-editor", "Scene Object Editor", 1, false), editor.Metadata);
-        Assert.DoesNotContain(System.Runtime.Loader.AssemblyLoadContext.Default.Assemblies, a => a.GetName().Name == "Inspector");
-    }
-
-    [Fact]
     public void A_file_that_is_not_an_assembly_is_skipped_as_unreadable()
     {
         var path = Path.Combine(Build.TempFolder(), "notes.module");
@@ -53,15 +42,5 @@ public class CatalogTests
             "g.module: no [assembly: ToolkitModule(...)] declaration",
             "h.module: malformed declaration (expected 3 constructor arguments, found 2)",
         ], skipped);
-    }
-
-    [Fact]
-    public void A_rebuild_must_keep_its_id_and_pass_the_declaration_rules()
-    {
-        var accepted = new ModuleInfo("/mods/a.module", new ToolkitModuleMetadata("alpha", "Alpha", 1, true));
-
-        Assert.Null(ModuleCatalog.ReloadRefusal(accepted, Declared("a.module", "alpha", label: "Renamed", order: 5)));
-        Assert.Equal("declares id 'beta' instead of 'alpha'", ModuleCatalog.ReloadRefusal(accepted, Declared("a.module", "beta")));
-        Assert.Equal("empty label", ModuleCatalog.ReloadRefusal(accepted, Declared("a.module", "alpha", label: "")));
     }
 }

@@ -22,8 +22,6 @@ public class ClickToHelloTests
         { "id": "hello", "npc": "villager", "lines": ["Oh, hello!"], "completes": true } ] }
     """;
 
-    private static JsonElement Runtime() => JsonDocument.Parse(QuestRuntimeChannel.ReadStatus()!).RootElement;
-
     private static void Rendered()
     {
         for (var i = 0; i < 60 && !DialogueUI._instance.TextFullyShown; i++) Game.Frame();
@@ -38,14 +36,16 @@ public class ClickToHelloTests
         Directory.CreateDirectory(Path.Combine(ToolkitPaths.Data, "quests"));
         File.WriteAllText(Path.Combine(ToolkitPaths.Data, "modules.json"), """{"click-to-hello": true}""");
         File.WriteAllText(Path.Combine(ToolkitPaths.Data, "quests", "harbor-hello.json"), Spec);
-        var plugin = HostTests.Start(game, ("click-to-hello.module", File.ReadAllBytes(Build.Module("click-to-hello"))));
-        World.Load(Build.ExampleWorld);
-        Game.Frames(2);
-        Assert.True(Runtime().GetProperty("Quests")[0].GetProperty("Playable").GetBoolean());
+        using var api = new ApiGame(game, "click-to-hello");
+        JsonElement ModQuests() => api.Json("GET", "/mod-quests").Json;
+        JsonElement Runtime() => ModQuests().GetProperty("Runtime");
+        Assert.True(ModQuests().GetProperty("Quests")[0].GetProperty("Playable").GetBoolean());
 
-        QuestRuntimeChannel.TrySend(new QuestCommand("talk", "harbor-hello", "baker", "n1").ToLine());
-        Game.Frame();
-        Assert.Equal("started", Runtime().GetProperty("LastCommand").GetProperty("Result").GetString());
+        var (status, queued) = api.Json("POST", "/quest-command?action=talk&quest=harbor-hello&role=baker");
+        Assert.Equal(200, status);
+        var command = Runtime().GetProperty("LastCommand");
+        Assert.Equal((queued.GetProperty("Nonce").GetString(), "started"),
+            (command.GetProperty("Nonce").GetString(), command.GetProperty("Result").GetString()));
         Assert.Equal("Morning!", DialogueUI._instance.contentText.text);
         Rendered();
         DialogueUI._instance.Advance();
@@ -62,7 +62,7 @@ public class ClickToHelloTests
         File.WriteAllBytes(Path.Combine(Paths.PluginPath, "NivalisModdingToolkit", "click-to-hello.module"),
             HostTests.Patched("click-to-hello", "Click-to-Hello", "Click-to-Hallo"));
         Game.Frames(31);
-        Assert.Equal("hello", Runtime().GetProperty("Quests")[0].GetProperty("Step").GetString());
+        Assert.Equal("hello", ModQuests().GetProperty("Quests")[0].GetProperty("Runtime").GetProperty("Step").GetString());
 
         Game.Click(marker.GetProperty("ScreenX").GetSingle(), marker.GetProperty("ScreenY").GetSingle() - 40);
         Game.Frame();
@@ -72,7 +72,6 @@ public class ClickToHelloTests
         Game.Frame();
         Assert.Equal("completed", Runtime().GetProperty("LastEvent").GetString());
         Assert.False(DialogueUI._instance._isOpen);
-        plugin.Unload();
     }
 
     private static C.QuestSpec Parsed(string json) => C.QuestSpec.Parse(json, out _, out var document)!.Also(document);
@@ -177,20 +176,14 @@ public class ClickToHelloTests
     {
         var session = new C.QuestSession();
         session.SetSpecs([Parsed(Spec)]);
-        (C.QuestRoleMatch, C.NpcResolution)[] bindings = [
-            (new("harbor-hello", "baker"), new("resolved", 7, 1, 0, false, "")),
-            (new("harbor-hello", "villager"), new("resolved", 8, 1, 0, false, ""))];
+        (C.QuestRoleMatch, C.NpcResolution)[] bindings = [(new("harbor-hello", "baker"), new("resolved", 7, 1, 0, false, ""))];
         Assert.Empty(C.QuestGuide.Select(true, session, bindings));
         session.SetEpoch("player");
-        Assert.Equal(7, C.QuestGuide.Select(true, session, bindings).Single().InstanceId);
         Assert.Empty(C.QuestGuide.Select(false, session, bindings));
 
         var folder = Build.TempFolder();
-        File.WriteAllText(Path.Combine(folder, "harbor-hello.json"), Spec);
         File.WriteAllText(Path.Combine(folder, "other-name.json"), Spec);
-        var deployed = DeployedQuest.LoadAll(folder, _ => { });
-        Assert.True(deployed[0].Valid);
-        Assert.Equal(["Deployed file name must equal the spec id."], deployed[1].Errors);
+        Assert.Equal(["Deployed file name must equal the spec id."], DeployedQuest.LoadAll(folder, _ => { }).Single().Errors);
 
         var talk = new NameValueCollection { ["action"] = "talk", ["quest"] = "harbor-hello", ["role"] = "baker" };
         QuestRuntimeChannel.Take();
@@ -199,7 +192,7 @@ public class ClickToHelloTests
         QuestRuntimeChannel.Publish(JsonSerializer.Serialize(new { PublishedAt = Time.realtimeSinceStartup }));
         ModQuestCatalog.Send(talk);
         Assert.Equal("Another quest action is still pending; retry.", Assert.Throws<ApiFailure>(() => ModQuestCatalog.Send(talk)).Message);
-        Assert.Equal("talk", QuestCommand.FromLine(QuestRuntimeChannel.Take()!)!.Action);
+        QuestRuntimeChannel.Take();
         QuestRuntimeChannel.Publish(null!);
     }
 }

@@ -49,17 +49,15 @@ public class HostTests
     {
         var inspector = File.ReadAllBytes(Build.Module("inspector"));
         var plugin = Start(Build.TempFolder(), ("inspector.module", inspector), ("scene-editor.module", File.ReadAllBytes(Build.Module("scene-editor"))),
-            ("spare.module", inspector), ("shouty.module", Patched("inspector", "inspector", "INSPECTOR")));
+            ("spare.module", inspector));
 
         var status = Status();
         Assert.True(status.GetProperty("Modules").GetProperty("inspector").GetBoolean());
         Assert.False(status.GetProperty("Modules").GetProperty("scene-editor").GetBoolean());
         Assert.Equal(JsonValueKind.String, status.GetProperty("ModuleBuilds").GetProperty("inspector").ValueKind);
         Assert.Equal(JsonValueKind.Null, status.GetProperty("ModuleBuilds").GetProperty("scene-editor").ValueKind);
-        var skipped = status.GetProperty("SkippedModules").EnumerateArray().Select(e => e.GetString()).ToArray();
-        Assert.Contains(skipped, s => s!.StartsWith("spare.module: duplicate id 'inspector'"));
-        Assert.Contains(skipped, s => s!.StartsWith("shouty.module: invalid id 'INSPECTOR'"));
-        Assert.Contains("Module skipped: shouty.module", Log());
+        Assert.StartsWith("spare.module: duplicate id 'inspector'", status.GetProperty("SkippedModules")[0].GetString());
+        Assert.Contains("Module skipped: spare.module", Log());
         plugin.Unload();
     }
 

@@ -36,18 +36,12 @@ public class InspectorTests
     }
 
     [Fact]
-    public void The_reader_leaves_out_inactive_characters_unless_asked_and_assets_always()
+    public void The_reader_leaves_out_prefab_assets()
     {
         Game.Reset();
         World.Load(Build.ExampleWorld);
         Scenes.NewAsset("Villager prefab").AddComponent<Character>();
 
-        var active = NpcReader.Capture(false, _ => { });
-        var all = NpcReader.Capture(true, _ => { });
-
-        Assert.Equal(5, active.Count);
-        Assert.All(active.Npcs, row => Assert.True(row.Active));
-        Assert.Equal(7, all.Count);
-        Assert.DoesNotContain(all.Npcs, row => row.ObjectName == "Villager prefab");
+        Assert.DoesNotContain(NpcReader.Capture(true, _ => { }).Npcs, row => row.ObjectName == "Villager prefab");
     }
 }

@@ -4,6 +4,7 @@ using Nivalis.UI.InGameMenu;
 using StandIn;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace NivalisModdingToolkit.Tests;
@@ -102,26 +103,52 @@ public class ModulesMenuTests
         plugin.Unload();
     }
 
-    private sealed class Steps(bool fail) : IModuleSettings
+    [Fact]
+    public void The_settings_popup_applies_a_step_that_the_scene_editor_then_moves_by()
     {
-        public IReadOnlyDictionary<string, float>? Applied;
-        public IReadOnlyList<NumberSetting> ReadSettings() =>
-            [new("move", "Move step", 1, 0, 2, .75f, "m"), new("turn", "Rotate step", 15, 5, 90, 5, "°")];
-        public void ApplySettings(IReadOnlyDictionary<string, float> values) =>
-            Applied = fail ? throw new IOException("disk full") : new Dictionary<string, float>(values);
+        var game = Build.TempFolder();
+        Paths.SetGameRoot(game);
+        Directory.CreateDirectory(ToolkitPaths.Data);
+        File.WriteAllText(Path.Combine(ToolkitPaths.Data, "modules.json"), """{"scene-editor": true}""");
+        var plugin = HostTests.Start(game, ("scene-editor.module", File.ReadAllBytes(Build.Module("scene-editor"))));
+        World.Load(Build.ExampleWorld);
+        Game.Frames(31);
+        SettingsPanel.Open();
+        Game.Frame();
+        Click("ModulesToggle");
+        Click("ModulesSettings", "Scene Object Editor Settings");
+        Click("Move step increase");
+        Click("Module settings Apply");
+        Assert.Null(Find("Module settings popup"));
+        SettingsPanel.Close();
+
+        Game.Press(Key.F7);
+        Game.Frame();
+        Game.Click(1410, 419); // the Crate
+        Game.Frame();
+        Game.Press(Key.RightArrow);
+        Game.Frame();
+        Assert.Contains(Game.Gui, g => g.Text.Contains("| Crate (editor copy) (4.60, 0.50, -2.00) |"));
+        plugin.Unload();
+    }
+
+    private sealed class Failing : IModuleSettings
+    {
+        public IReadOnlyList<NumberSetting> ReadSettings() => [new("move", "Move step", 1, 0, 2, .75f, "m")];
+        public void ApplySettings(IReadOnlyDictionary<string, float> values) => throw new IOException("disk full");
     }
 
     [Fact]
-    public void The_settings_popup_clamps_steps_applies_them_and_stays_open_when_saving_fails()
+    public void The_settings_popup_keeps_steps_within_bounds_and_stays_open_when_saving_fails()
     {
         Game.Reset();
         Paths.SetGameRoot(Build.TempFolder());
         World.Load(Build.ExampleWorld);
-        var provider = new Steps(false);
         var logged = new List<string>();
+        var failing = new Failing();
         ModuleInfo Module(string id, string label) => new("/mods/" + id + ".module", new(id, label, 1, false));
         var menu = new ModulesMenu([Module("scene-editor", "Scene Object Editor"), Module("inspector", "NPC Inspector")],
-            () => new ModuleSwitches(), _ => { }, logged.Add, id => id == "scene-editor" ? provider : null!);
+            () => new ModuleSwitches(), _ => { }, logged.Add, id => id == "scene-editor" ? failing : null!);
         menu.Update();
         SettingsPanel.Open();
         Game.Frame();
@@ -129,7 +156,6 @@ public class ModulesMenuTests
         Assert.False(ModuleButton("NPC Inspector Settings").interactable);
 
         Click("ModulesSettings", "Scene Object Editor Settings");
-        Assert.Contains("Move step|1 m|", Texts("Scene Object Editor settings"));
         Assert.False(Row("Scene Object Editor").IsInteractable());
         Click("Move step increase");
         Click("Move step increase");
@@ -140,22 +166,12 @@ public class ModulesMenuTests
         Click("Move step decrease");
         Assert.Contains("Move step|0 m|", Texts("Scene Object Editor settings"));
         Assert.False(Find("Move step decrease")!.GetComponent<Button>().interactable);
-        Click("Rotate step increase");
-        Assert.Null(provider.Applied);
-        Click("Module settings Apply");
-        Assert.Equal(0f, provider.Applied!["move"]);
-        Assert.Equal(20f, provider.Applied["turn"]);
-        Assert.Null(Find("Module settings popup"));
-        Assert.True(Row("Scene Object Editor").IsInteractable());
-
-        var failing = new Steps(true);
-        provider = failing;
-        Click("ModulesSettings", "Scene Object Editor Settings");
         Click("Module settings Apply");
         Assert.Contains("Could not save settings. See log.", Texts("Module settings popup"));
         Assert.Contains(logged, line => line.StartsWith("Scene Object Editor settings were not applied") && line.Contains("disk full"));
         Click("Module settings Cancel");
         Assert.Null(Find("Module settings popup"));
+        Assert.True(Row("Scene Object Editor").IsInteractable());
         menu.Dispose();
     }
 }

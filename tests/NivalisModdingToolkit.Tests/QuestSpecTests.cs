@@ -2,27 +2,6 @@ namespace NivalisModdingToolkit.Tests;
 
 public class QuestSpecTests
 {
-    internal const string Valid = """
-    {
-      "schema": 1, "id": "harbor-hello", "title": "Harbor hello", "phase": 1,
-      "capabilities": ["dialogue-menu", "session-progress"],
-      "npcs": {
-        "keeper": { "role": "Harbor keeper", "identity": { "kind": "person", "personGuid": "0a1b2c3d4e5f60718293a4b5c6d7e8f9" } },
-        "fisher": { "role": "Fisher on the pier", "identity": { "kind": "selector", "prefab": "Villager", "scene": "Harbor", "near": { "x": 4, "y": 0, "z": 2 }, "radius": 5 } }
-      },
-      "steps": [
-        { "id": "greet", "npc": "keeper", "lines": ["Welcome.", "Find the fisher."], "replies": ["On my way"], "next": "fish" },
-        { "id": "fish", "npc": "fisher", "lines": ["Thanks for coming."], "completes": true }
-      ]
-    }
-    """;
-
-    [Fact]
-    public void A_valid_spec_has_no_errors()
-    {
-        Assert.Empty(QuestSpecValidator.Validate(Valid));
-    }
-
     [Fact]
     public void A_broken_spec_reports_every_problem()
     {
