@@ -31,10 +31,8 @@ public class ClickToHelloTests
     [Fact]
     public void A_talk_command_plays_the_step_a_reply_advances_it_and_a_click_on_the_next_npc_completes_the_quest()
     {
-        var game = Build.TempFolder();
-        Paths.SetGameRoot(game);
+        var game = HostTests.SwitchedOn("click-to-hello");
         Directory.CreateDirectory(Path.Combine(ToolkitPaths.Data, "quests"));
-        File.WriteAllText(Path.Combine(ToolkitPaths.Data, "modules.json"), """{"click-to-hello": true}""");
         File.WriteAllText(Path.Combine(ToolkitPaths.Data, "quests", "harbor-hello.json"), Spec);
         using var api = new ApiGame(game, "click-to-hello");
         JsonElement ModQuests() => api.Json("GET", "/mod-quests").Json;

@@ -34,6 +34,16 @@ public class HostTests
         return plugin;
     }
 
+    /// <summary>A fresh game folder whose modules.json switches the module on.</summary>
+    internal static string SwitchedOn(string id)
+    {
+        var game = Build.TempFolder();
+        Paths.SetGameRoot(game);
+        Directory.CreateDirectory(ToolkitPaths.Data);
+        File.WriteAllText(Path.Combine(ToolkitPaths.Data, "modules.json"), $$"""{"{{id}}": true}""");
+        return game;
+    }
+
     internal static JsonElement Status() =>
         JsonDocument.Parse(File.ReadAllText(Path.Combine(ToolkitPaths.Data, "status.json"))).RootElement;
 

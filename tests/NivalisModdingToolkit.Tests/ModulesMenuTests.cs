@@ -106,10 +106,7 @@ public class ModulesMenuTests
     [Fact]
     public void The_settings_popup_applies_a_step_that_the_scene_editor_then_moves_by()
     {
-        var game = Build.TempFolder();
-        Paths.SetGameRoot(game);
-        Directory.CreateDirectory(ToolkitPaths.Data);
-        File.WriteAllText(Path.Combine(ToolkitPaths.Data, "modules.json"), """{"scene-editor": true}""");
+        var game = HostTests.SwitchedOn("scene-editor");
         var plugin = HostTests.Start(game, ("scene-editor.module", File.ReadAllBytes(Build.Module("scene-editor"))));
         World.Load(Build.ExampleWorld);
         Game.Frames(31);

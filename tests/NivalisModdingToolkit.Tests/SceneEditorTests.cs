@@ -24,10 +24,7 @@ public class SceneEditorTests
     [Fact]
     public void F7_opens_the_editor_whose_keys_select_copy_move_and_undo_and_a_reload_resets_the_edits()
     {
-        var game = Build.TempFolder();
-        Paths.SetGameRoot(game);
-        Directory.CreateDirectory(ToolkitPaths.Data);
-        File.WriteAllText(Path.Combine(ToolkitPaths.Data, "modules.json"), """{"scene-editor": true}""");
+        var game = HostTests.SwitchedOn("scene-editor");
         var plugin = HostTests.Start(game, ("scene-editor.module", File.ReadAllBytes(Build.Module("scene-editor"))));
         World.Load(Build.ExampleWorld);
         string Line() => Game.Gui.Select(g => g.Text).SingleOrDefault(t => t.StartsWith("Scene Editor |")) ?? "";
