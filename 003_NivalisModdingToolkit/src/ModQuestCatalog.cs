@@ -85,8 +85,9 @@ namespace NivalisModdingToolkit
                 }
             }
 
-            // Distinct keeps ToDictionary from throwing when a spec repeats a capability name.
-            var capabilities = (spec?.Capabilities ?? Array.Empty<string>()).Distinct()
+            // Distinct keeps ToDictionary from throwing when a spec repeats a capability name; a null
+            // name is listed as empty.
+            var capabilities = (spec?.Capabilities ?? Array.Empty<string>()).Select(c => c ?? "").Distinct()
                 .ToDictionary(c => c, c => Capability(c, running: runtime is not null));
 
             // The checks run in order: spec validity, then runtime liveness, then whether the

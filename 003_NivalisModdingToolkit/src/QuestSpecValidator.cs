@@ -130,7 +130,7 @@ public static class QuestSpecValidator
         {
             if (Native.Contains(capability))
                 errors.Add($"capability '{capability}' writes native game state; Phase 1 quests are mod-owned.");
-            else if (Retired.TryGetValue(capability, out string replacement))
+            else if (Retired.TryGetValue(capability ?? "", out string replacement))
                 errors.Add($"capability '{capability}' is retired; use '{replacement}'.");
             else if (!Allowed.Contains(capability))
                 errors.Add($"capability '{capability}' is unknown.");
