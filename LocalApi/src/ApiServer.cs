@@ -123,7 +123,7 @@ internal static class ScreenshotFile
     /// </summary>
     public static bool IsCompletePng(byte[] bytes) => bytes.Length >= 20 &&
         bytes.AsSpan(0, 8).SequenceEqual(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }) &&
-        bytes.AsSpan(bytes.Length - 12).SequenceEqual([.. new byte[] { 0, 0, 0, 0, 73, 69, 78, 68 }, .. new byte[] { 174, 66, 96, 130 }]);
+        bytes.AsSpan(bytes.Length - 12).SequenceEqual(new byte[] { 0, 0, 0, 0, 73, 69, 78, 68, 174, 66, 96, 130 });
 
     /// <summary>
     /// Polls until the file holds a complete image, so a file still being written is never

@@ -22,8 +22,7 @@ internal sealed class DebugAutomation
     {
         snapshot = Guid.NewGuid().ToString("N");
         scene = SceneManager.GetActiveScene().handle;
-        var player = Player();
-        observedPlayer = player?.Character;
+        observedPlayer = Player()?.Character;
         var dialogue = DialogueUI._instance;
         observedOpen = dialogue != null && dialogue._isOpen;
         // The step pointer is recorded only while dialogue is open; otherwise it is IntPtr.Zero.

@@ -81,7 +81,7 @@ internal static class DialogueCatalog {
                     technicalName == null ? $"ambient-instance:{ambient.GetInstanceID()}" : "ambient:" + technicalName,
                     technicalName == null ? "session-instance" : "ambient-technical-name", "ambient",
                     technicalName ?? ambient.name, null,
-                    ambient.speakers == null ? Array.Empty<string>() : (string[])ambient.speakers.ToArray(), null, null, null,
+                    ambient.speakers == null ? Array.Empty<string>() : ambient.speakers.ToArray(), null, null, null,
                     null, null, ambient));
             } catch (Exception error) { Skip("ambient conversation", error); }
         }
@@ -281,13 +281,13 @@ internal static class DialogueCatalog {
 
         // Prefer Nivalis's own tree abstraction: it covers both standard, loose and logic-only roots.
         if (source.Tree?.TryCast<DialogueTree>() is { } articyTree) {
-            Enqueue(Unwrap(articyTree.entryRoot), ref queue, ref roots, visited);
+            Enqueue(Unwrap(articyTree.entryRoot), queue, roots, visited);
             if (articyTree.looseRoots != null)
                 foreach (var value in articyTree.looseRoots)
-                    Enqueue(Unwrap(value), ref queue, ref roots, visited);
-            Enqueue(articyTree.logicObj?.TryCast<IDialogue>(), ref queue, ref roots, visited);
+                    Enqueue(Unwrap(value), queue, roots, visited);
+            Enqueue(articyTree.logicObj?.TryCast<IDialogue>(), queue, roots, visited);
         } else if (source.Tree?.TryCast<LogicOnlyStoryTree>() is { } logicOnly) {
-            Enqueue(logicOnly.logicObj?.TryCast<IDialogue>(), ref queue, ref roots, visited);
+            Enqueue(logicOnly.logicObj?.TryCast<IDialogue>(), queue, roots, visited);
         } else if (source.Tree != null) unsupported.Add(NativeType(source.Tree));
 
         while (queue.Count > 0 && nodes.Count < NodeLimit) {
@@ -298,19 +298,19 @@ internal static class DialogueCatalog {
             nodes.Add(node);
             try {
                 if (node.TryCast<DialogueWithChoices>() is { } dialogue) {
-                    Enqueue(Unwrap(dialogue.nextDialogue), ref queue, visited);
+                    Enqueue(Unwrap(dialogue.nextDialogue), queue, visited);
                     if (dialogue.choices != null)
                         foreach (var wrapper in dialogue.choices) {
                             var choice = Unwrap(wrapper);
                             if (choice?.TryCast<DialogueChoice>() is { } normal)
-                                Enqueue(Unwrap(normal.nextDialogue), ref queue, visited);
+                                Enqueue(Unwrap(normal.nextDialogue), queue, visited);
                             else if (choice != null) unsupported.Add(NativeType(choice));
                         }
                 } else if (node.TryCast<ConditionDialogueNode>() is { } condition) {
-                    Enqueue(Unwrap(condition.nextDialogue), ref queue, visited);
-                    Enqueue(Unwrap(condition.nextDialogueOnFalse), ref queue, visited);
+                    Enqueue(Unwrap(condition.nextDialogue), queue, visited);
+                    Enqueue(Unwrap(condition.nextDialogueOnFalse), queue, visited);
                 } else if (node.TryCast<ScriptingDialogueObj>() is { } scripted) {
-                    Enqueue(Unwrap(scripted.nextDialogue), ref queue, visited);
+                    Enqueue(Unwrap(scripted.nextDialogue), queue, visited);
                 } else unsupported.Add(NativeType(node));
             } catch (Exception error) {
                 skipped++;
@@ -393,7 +393,7 @@ internal static class DialogueCatalog {
             var ender = action.TryCast<QuestEnder>();
             var quest = action.TryCast<QuestAdder>()?.quest ?? ender?.quest;
             list.Add(new {
-                Type = ((Il2CppSystem.Object)action).GetIl2CppType().Name,
+                Type = action.GetIl2CppType().Name,
                 QuestId = quest?.guid?.guid, QuestArticyId = quest?.ArticyQuestGuid, QuestState = ender?.state.ToString()
             });
         }
@@ -430,12 +430,12 @@ internal static class DialogueCatalog {
     /// <summary>
     /// Records the root id even if the node was already visited, before the shared enqueue check.
     /// </summary>
-    private static void Enqueue(IDialogue? node, ref Queue<IDialogue> queue, ref List<string> roots, HashSet<nint> visited) {
+    private static void Enqueue(IDialogue? node, Queue<IDialogue> queue, List<string> roots, HashSet<nint> visited) {
         if (node == null) return;
         roots.Add(NodeId(node));
-        Enqueue(node, ref queue, visited);
+        Enqueue(node, queue, visited);
     }
-    private static void Enqueue(IDialogue? node, ref Queue<IDialogue> queue, HashSet<nint> visited) {
+    private static void Enqueue(IDialogue? node, Queue<IDialogue> queue, HashSet<nint> visited) {
         if (node != null && !visited.Contains(node.Pointer)) queue.Enqueue(node);
     }
 

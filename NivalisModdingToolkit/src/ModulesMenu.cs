@@ -161,7 +161,7 @@ internal sealed partial class ModulesMenu : IDisposable
         // object becomes active.
         panelObject.SetActive(false);
         panelObject.transform.SetParent(gameplay.transform.parent, false);
-        CopyRect(((Il2CppObjectBase)gameplay.transform).Cast<RectTransform>(),
+        CopyRect(gameplay.transform.Cast<RectTransform>(),
             panelObject.transform.Cast<RectTransform>());
         var canvasGroup = panelObject.AddComponent<CanvasGroup>();
         panel = panelObject.AddComponent<Nivalis.UISubPanel>();
@@ -235,11 +235,11 @@ internal sealed partial class ModulesMenu : IDisposable
         // the replacement Button is added.
         var obj = template.gameObject;
         foreach (var component in obj.GetComponents<MonoBehaviour>()) {
-            var type = ((Il2CppObjectBase)component).TryCast<Button>() != null ||
-                ((Il2CppSystem.Object)component).GetIl2CppType().Name is "UI_ButtonFocus"
+            var remove = component.TryCast<Button>() != null ||
+                component.GetIl2CppType().Name is "UI_ButtonFocus"
                     or "UI_ButtonHoverResize"
                     or "ManualUINavigation" or "UIInteractionSounds";
-            if (type) UnityEngine.Object.DestroyImmediate(component);
+            if (remove) UnityEngine.Object.DestroyImmediate(component);
         }
         foreach (var image in obj.GetComponentsInChildren<Image>(true))
             if (image.gameObject != obj) image.gameObject.SetActive(false);
@@ -296,7 +296,7 @@ internal sealed partial class ModulesMenu : IDisposable
         var row = UnityEngine.Object.Instantiate(template, staging.transform);
         row.name = label;
         foreach (var component in row.GetComponents<MonoBehaviour>()) {
-            var type = ((Il2CppSystem.Object)component).GetIl2CppType().Name;
+            var type = component.GetIl2CppType().Name;
             // Removes the game's setting logic and navigation from the clone, so the toggle only
             // drives the draft.
             if (type is "ToggleSettingUI" or "ManualUINavigation" or "GamepadAutoScroll"
@@ -339,8 +339,7 @@ internal sealed partial class ModulesMenu : IDisposable
 
     private static void Bind(Button button, Action action)
     {
-        button.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(
-            (Action)(() => action())));
+        button.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(action));
     }
 
     private void RefreshValues()

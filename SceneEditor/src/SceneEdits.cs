@@ -194,7 +194,7 @@ internal sealed class SceneEdits
         GameObject? copy = null;
         History.Apply(() =>
         {
-            copy = MakeCopy(source!);
+            copy = MakeCopy(source);
             // The copy is shifted 0.5 m along world X so it does not sit exactly on its source.
             copy.transform.position += Vector3.right * 0.5f;
             Selected = copy;
