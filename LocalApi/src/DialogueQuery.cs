@@ -42,14 +42,14 @@ internal sealed record DialogueQuery(string? Search, string? Id, string? Speaker
         return value;
     }
 
-    private static int Number(string key, int fallback, int minimum, int maximumValue, NameValueCollection query)
+    private static int Number(string key, int fallback, int minimum, int maximum, NameValueCollection query)
     {
         string? value = query[key];
         if (value is null) return fallback;
         // NumberStyles.None accepts plain digits only, so "-1", "+5", " 5" and "1,000" all fail.
         if (!int.TryParse(value, System.Globalization.NumberStyles.None,
-                System.Globalization.CultureInfo.InvariantCulture, out int parsed) || parsed < minimum || parsed > maximumValue)
-            throw new ApiFailure(400, $"{key} must be between {minimum} and {maximumValue}.");
+                System.Globalization.CultureInfo.InvariantCulture, out int parsed) || parsed < minimum || parsed > maximum)
+            throw new ApiFailure(400, $"{key} must be between {minimum} and {maximum}.");
         return parsed;
     }
 }

@@ -24,7 +24,7 @@ public static class QuestSpecValidator
 
     /// <summary>Whitelisted presentation capability identifiers.</summary>
     public static readonly IReadOnlySet<string> Allowed =
-        new HashSet<string> { "dialogue-menu", "session-progress", "mod-progress" };
+        new HashSet<string> { DialogueMenu, "session-progress", "mod-progress" };
 
     /// <summary>Retired capabilities, mapped to their replacement.</summary>
     private static readonly IReadOnlyDictionary<string, string> Retired = new Dictionary<string, string>

@@ -35,13 +35,13 @@ internal sealed class FeatureSlot : IDisposable
         Func<bool> reloadRequested)
     {
         var fileName = Path.GetFileName(path);
-        Action<string> by = message => log($"[{fileName}] {message}");
+        Action<string> fileLog = message => log($"[{fileName}] {message}");
         this.path = path;
         this.now = now;
         this.reloadRequested = reloadRequested;
 
-        loader = new ReloadController(by, module => ((IFeatureModule)module).Configure(services));
-        gate = new ModuleReloadGate(loader.Reload, reloadRefusal, by);
+        loader = new ReloadController(fileLog, module => ((IFeatureModule)module).Configure(services));
+        gate = new ModuleReloadGate(loader.Reload, reloadRefusal, fileLog);
     }
 
     public void Tick(bool enabled)
