@@ -10,8 +10,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
-#region Feature: LocalApi
-
 namespace NivalisModdingToolkit
 {
     internal static class ItemSnapshot
@@ -202,5 +200,3 @@ namespace NivalisModdingToolkit
             OwnedItemRow[] Items);
     }
 }
-
-#endregion
